@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+using Drarivan.C.Core;
+using Drarivan.C.FileSetting;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DBManager.Tests
+{
+    /// <summary>
+    /// Does the hosting program's part for a test: a folder of its own, a database made from the
+    /// shipped files, a setting file naming it, Global.Config set and a fresh Global.newDB.
+    /// </summary>
+    static class Host
+    {
+        public static string Folder { get; private set; }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "dbm-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// A copy of a shipped data file (db/New.dbl, db/Template.adt, ...) in the test folder.
+        /// </summary>
+        public static string CopyOf(string shipped, string name)
+        {
+            string file = Path.Combine(Folder, name);
+            File.Copy(Path.Combine(Application.StartupPath, "db", shipped), file, true);
+            return file;
+        }
+
+        public static string NewSqlite(string name = "shop.db") { return CopyOf("New.dbl", name); }
+        public static string NewAccess(string name = "shop.mdb") { return CopyOf("Template.adt", name); }
+
+        /// <summary>
+        /// Starts the "program" on a new folder with dbFile made by makeDB as its current database.
+        /// </summary>
+        public static string Start(Global.Config.eDBType type, Func<string> makeDB = null,
+            Global.Config.eEdition edition = Global.Config.eEdition.Professional)
+        {
+            Folder = NewFolder();
+            string dbFile = makeDB != null ? makeDB() : (type == Global.Config.eDBType.Access ? NewAccess() : NewSqlite());
+            Global.Config.dbSettingFile = Path.Combine(Folder, "DBSetting.xml");
+            DB setting = new DB(Global.Config.dbSettingFile);
+            setting.currentDBConnection.CreateFilePath = Path.GetDirectoryName(dbFile);
+            setting.currentDBConnection.DatabaseName = Path.GetFileName(dbFile);
+            setting.Save();
+            Global.Config.DatabaseType = type;
+            Global.Config.CompanyName = "Drarivan";
+            Global.Config.ProductName = "Shop";
+            Global.Config.ProductVersion = "4.5";
+            Global.Config.Edition = edition;
+            Global.Config.usedLinkDB = null;
+            Global.newDB = null;
+            return dbFile;
+        }
+
+        /// <summary>
+        /// A database setting file read afresh from disk.
+        /// </summary>
+        public static DB.CurrentDBConnection Saved()
+        {
+            return new DB(Global.Config.dbSettingFile).currentDBConnection;
+        }
+
+        /// <summary>
+        /// Answers the next modal message box or dialog on this thread by clicking the button
+        /// that gives result (or, for a file dialog, by setting the file name first).
+        /// </summary>
+        public static Timer Answer(DialogResult result, string fileName = null)
+        {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!form.Visible || !form.Modal)
+                        continue;
+                    Button button = AllControls(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == result)
+                        ?? AllControls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == result.ToString());
+                    if (button == null)
+                        continue;
+                    if (fileName != null)
+                    {
+                        TextBox box = AllControls(form).OfType<TextBox>().FirstOrDefault();
+                        ComboBox combo = AllControls(form).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle != ComboBoxStyle.DropDownList);
+                        if (combo != null) combo.Text = fileName; else if (box != null) box.Text = fileName;
+                    }
+                    timer.Stop();
+                    button.PerformClick();
+                    return;
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> AllControls(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                yield return c;
+                foreach (Control child in AllControls(c))
+                    yield return child;
+            }
+        }
+    }
+}
