@@ -400,7 +400,7 @@ namespace Drarivan.C
 
             /// <summary>
             /// Same flow as the Access restore. A locked current file triggers a restart with the
-            /// pending path, and an unlocked one is accepted without changing settings.
+            /// pending path, and an unlocked one is switched by saving the new path in the settings.
             /// </summary>
             internal bool Restore(string file)
             {
@@ -424,6 +424,12 @@ namespace Drarivan.C
                             {
                                 throw new Exception("ยกเลิก นำฐานข้อมูลกลับโดยผู้ใช้งาน");
                             }
+                        else
+                        {
+                            Global.newDB.DBSetting.currentDBConnection.CreateFilePath = System.IO.Path.GetDirectoryName(file);
+                            Global.newDB.DBSetting.currentDBConnection.DatabaseName = System.IO.Path.GetFileName(file);
+                            Global.newDB.DBSetting.Save();
+                        }
                     }
                     else
                     {

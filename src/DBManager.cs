@@ -192,14 +192,14 @@ namespace Drarivan.C
         /// </summary>
         public bool UpToDate(string strDate = "")
         {
+            try
+            {
             // The template's date is the reference for the comparison.
             DateTime d = TemplateDB.UpdateDate;
             // When strDate is given, it overrides the template date. Convert.ToDateTime uses the
             // current culture, so the string must match it.
             if (strDate != "")
                 d = Convert.ToDateTime(strDate);
-            try
-            {
                 DateTime cluentDate = DateTime.MinValue;
                 DataObject.Versions v = new DataObject.Versions(Global.Config.DatabaseType);
                 v.Load();
