@@ -26,17 +26,17 @@ namespace DBManager.Tests
         }
 
         /// <summary>
-        /// A copy of a shipped data file (db/New.dbl, db/Template.adt, ...) in the test folder.
+        /// A copy of a shipped data file (DB/New.dbl, db/Template.adt, ...) in the test folder.
         /// </summary>
         public static string CopyOf(string shipped, string name)
         {
             string file = Path.Combine(Folder, name);
-            File.Copy(Path.Combine(Application.StartupPath, "db", shipped), file, true);
+            File.Copy(Path.Combine(Application.StartupPath, shipped), file, true);
             return file;
         }
 
-        public static string NewSqlite(string name = "shop.db") { return CopyOf("New.dbl", name); }
-        public static string NewAccess(string name = "shop.mdb") { return CopyOf("Template.adt", name); }
+        public static string NewSqlite(string name = "shop.db") { return CopyOf("DB/New.dbl", name); }
+        public static string NewAccess(string name = "shop.mdb") { return CopyOf("db/Template.adt", name); }
 
         /// <summary>
         /// Starts the "program" on a new folder with dbFile made by makeDB as its current database.
@@ -71,9 +71,11 @@ namespace DBManager.Tests
 
         /// <summary>
         /// Answers the next modal message box or dialog on this thread by clicking the button
-        /// that gives result (or, for a file dialog, by setting the file name first).
+        /// that gives result (or, for a file dialog, by setting the file name first: Mono's file
+        /// dialogs answer OK with their Open or Save button). seen, when given, is shown the form
+        /// before the click.
         /// </summary>
-        public static Timer Answer(DialogResult result, string fileName = null)
+        public static Timer Answer(DialogResult result, string fileName = null, Action<Form> seen = null)
         {
             Timer timer = new Timer { Interval = 200 };
             timer.Tick += (s, e) =>
@@ -83,7 +85,9 @@ namespace DBManager.Tests
                     if (!form.Visible || !form.Modal)
                         continue;
                     Button button = AllControls(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == result)
-                        ?? AllControls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == result.ToString());
+                        ?? AllControls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == result.ToString())
+                        ?? (fileName != null && result == DialogResult.OK
+                            ? AllControls(form).OfType<Button>().FirstOrDefault(b => b.Text == "Open" || b.Text == "Save") : null);
                     if (button == null)
                         continue;
                     if (fileName != null)
@@ -93,6 +97,7 @@ namespace DBManager.Tests
                         if (combo != null) combo.Text = fileName; else if (box != null) box.Text = fileName;
                     }
                     timer.Stop();
+                    seen?.Invoke(form);
                     button.PerformClick();
                     return;
                 }
