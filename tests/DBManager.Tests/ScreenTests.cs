@@ -1,0 +1,296 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+using Drarivan.C.Core;
+using Drarivan.C.DataObject.BackupList;
+
+namespace DBManager.Tests
+{
+    /// <summary>
+    /// The jobs of the database screens, run through DBManager.dialog as the program runs them:
+    /// controls found by name, text typed, buttons clicked, message boxes and file dialogs
+    /// answered with Host.Answer.
+    /// </summary>
+    public class ScreenTests
+    {
+        const Global.Config.eDBType SQLite = Global.Config.eDBType.SQLite;
+        const Global.Config.eDBType Access = Global.Config.eDBType.Access;
+
+        [Theory]
+        [InlineData(SQLite)]
+        [InlineData(Access)]
+        public void DBConnectScreenMakesThePickedFileCurrentAndRefusesOneWithoutItsVersion(Global.Config.eDBType type)
+        {
+            string current = Host.Start(type);
+            string other = NewDB(type, "other");
+            string bad = WithoutVersion(NewDB(type, "bad"));
+            string refusal = null, afterRefusal = null;
+
+            DialogResult result = Run(Global.newDB.Dialog.DBConnect, form =>
+            {
+                Type(form, "txtFile", bad);
+                Host.Answer(DialogResult.OK, seen: box => refusal = TextOf(box));
+                Click(form, "btnConnect");
+                afterRefusal = SavedFile();
+
+                Host.Answer(DialogResult.OK, other);
+                Click(form, "btnBrowse");
+                Click(form, "btnConnect");
+            });
+
+            Assert.Equal("ไม่สามารถติดต่อฐานข้อมูลได้", refusal);
+            Assert.Equal(current, afterRefusal);
+            Assert.Equal(DialogResult.OK, result);
+            Assert.Equal(other, SavedFile());
+        }
+
+        [Theory]
+        [InlineData(SQLite)]
+        [InlineData(Access)]
+        public void BackupScreenBacksUpSavesTheAutomaticSettingAndRestores(Global.Config.eDBType type)
+        {
+            string current = Host.Start(type);
+            string backup = Path.Combine(Host.Folder, "backup" + Path.GetExtension(current));
+            string backupList = Path.Combine(Application.StartupPath, "db", "BackUp_List.adt");
+            string kept = Path.Combine(Host.Folder, "BackUp_List.kept");
+            CopyDatabase(backupList, kept);
+            string failed = null, restored = null;
+            Setting setting = new Setting();
+            DialogResult result;
+            try
+            {
+                result = Run(Global.newDB.Dialog.BackupDB, form =>
+                {
+                    Type(form, "txtBackupFile", Path.Combine(Host.Folder, "missing", "backup.db"));
+                    Host.Answer(DialogResult.OK, seen: box => failed = TextOf(box));
+                    Click(form, "btnBackup");
+
+                    Host.Answer(DialogResult.OK, backup);
+                    Click(form, "btnBrowseBackup");
+                    Host.Answer(DialogResult.OK);
+                    Click(form, "btnBackup");
+
+                    Find<CheckBox>(form, "chkAutoBackup").Checked = true;
+                    Find<RadioButton>(form, "rdoWeekly").Checked = true;
+                    Type(form, "txtBackUpPath", Host.Folder);
+                    Host.Answer(DialogResult.OK);
+                    Click(form, "btnSaveSetting");
+
+                    Type(form, "txtRestoreFile", backup);
+                    Host.Answer(DialogResult.OK, seen: box => restored = TextOf(box));
+                    Click(form, "btnRestore");
+                });
+                setting.Load();
+            }
+            finally
+            {
+                SQLiteConnection.ClearAllPools();
+                CopyDatabase(kept, backupList);
+            }
+
+            Assert.Equal("ไม่สามารถสำรองไฟล์ฐานข้อมูลได้", failed);
+            Assert.Equal(File.ReadAllBytes(current), File.ReadAllBytes(backup));
+            Assert.True(setting.AutoBackup && setting.Weekly && !setting.Daily);
+            Assert.Equal(Host.Folder, setting.BackUpPath);
+            Assert.Equal("นำฐานข้อมูลกลับ สำเร็จ", restored);
+            Assert.Equal(DialogResult.OK, result);
+            Assert.Equal(backup, SavedFile());
+        }
+
+        [Fact]
+        public void StandardEditionBackupScreenOnlyRestoresAndShowsWhyARestoreIsRefused()
+        {
+            string current = Host.Start(SQLite, edition: Global.Config.eEdition.Standard);
+            string backup = Host.NewSqlite("backup.db");
+            string bad = WithoutVersion(Host.NewSqlite("bad.db"));
+            bool offersBackup = true;
+            string refusal = null, afterRefusal = null;
+
+            DialogResult result = Run(Global.newDB.Dialog.BackupDB, form =>
+            {
+                offersBackup = form.Controls.Find("btnBackup", true).Any();
+                Type(form, "txtRestoreFile", bad);
+                Host.Answer(DialogResult.OK, seen: box => refusal = TextOf(box));
+                Click(form, "btnRestore");
+                afterRefusal = SavedFile();
+
+                Host.Answer(DialogResult.OK, backup);
+                Click(form, "btnBrowseRestore");
+                Host.Answer(DialogResult.OK);
+                Click(form, "btnRestore");
+            });
+
+            Assert.False(offersBackup);
+            Assert.Equal("ไม่สามารถ Restore ฐานข้อมูลนี้ได้ เนื่องจากไม่สามารถติดต่อฐานได้", refusal);
+            Assert.Equal(current, afterRefusal);
+            Assert.Equal(DialogResult.OK, result);
+            Assert.Equal(backup, SavedFile());
+        }
+
+        [Theory]
+        [InlineData(SQLite)]
+        [InlineData(Access)]
+        public void NewDBMakesTheDatabaseAndAnsweredYesMakesItCurrent(Global.Config.eDBType type)
+        {
+            Host.Start(type);
+            string file = Path.Combine(Host.Folder, type == SQLite ? "NewShop.db" : "NewShop.mdb");
+            bool made = false;
+
+            Guard(() =>
+            {
+                Host.Answer(DialogResult.OK, file);
+                Host.Answer(DialogResult.Yes);
+                Host.Answer(DialogResult.OK);
+                made = Global.newDB.Dialog.NewDB();
+            });
+
+            Assert.True(made);
+            Assert.True(Global.newDB.TestConnectDB(file));
+            Assert.Equal(file, SavedFile());
+        }
+
+        [Fact]
+        public void SaveAsCopiesTheAccessDatabaseAndMakesTheCopyCurrent()
+        {
+            string current = Host.Start(Access);
+            string copy = Path.Combine(Host.Folder, "copy.mdb");
+            bool saved = false;
+
+            Guard(() =>
+            {
+                Host.Answer(DialogResult.OK, copy);
+                Host.Answer(DialogResult.OK);
+                saved = Global.newDB.Dialog.SaveAs();
+            });
+
+            Assert.True(saved);
+            Assert.Equal(File.ReadAllBytes(current), File.ReadAllBytes(copy));
+            Assert.Equal(copy, SavedFile());
+        }
+
+        [Fact]
+        public void SqlServerScreensOpen()
+        {
+            Host.Start(Global.Config.eDBType.SQLServer);
+            bool connect = false, newDB = false, opened = false;
+
+            Run(Global.newDB.Dialog.DBConnect, form => connect = form.Controls.Find("cboDatabase", true).Any());
+            Guard(() =>
+            {
+                Host.Answer(DialogResult.Cancel, seen: form => newDB = form.Controls.Find("txtDatabaseName", true).Any());
+                opened = Global.newDB.Dialog.NewDB();
+            });
+
+            Assert.True(connect);
+            Assert.True(opened && newDB);
+        }
+
+        // ---- helpers
+
+        static string NewDB(Global.Config.eDBType type, string name)
+        {
+            return type == SQLite ? Host.NewSqlite(name + ".db") : Host.NewAccess(name + ".mdb");
+        }
+
+        /// <summary>
+        /// The database file less its version row (Access files are SQLite files here).
+        /// </summary>
+        static string WithoutVersion(string file)
+        {
+            using (SQLiteConnection con = new SQLiteConnection("Data Source=" + file))
+            {
+                con.Open();
+                using (SQLiteCommand cmd = new SQLiteCommand("DELETE FROM Versions", con))
+                    cmd.ExecuteNonQuery();
+            }
+            SQLiteConnection.ClearAllPools();
+            return file;
+        }
+
+        /// <summary>
+        /// Copies a SQLite file through SQLite itself: with MONO_IOMAP=all and both db/ and DB/
+        /// beside the program, Mono may write a file meant for db/ into DB/.
+        /// </summary>
+        static void CopyDatabase(string from, string to)
+        {
+            using (SQLiteConnection source = new SQLiteConnection("Data Source=" + from))
+            using (SQLiteConnection target = new SQLiteConnection("Data Source=" + to))
+            {
+                source.Open();
+                target.Open();
+                source.BackupDatabase(target, "main", "main", -1, null, 0);
+            }
+        }
+
+        static string SavedFile()
+        {
+            return Path.Combine(Host.Saved().CreateFilePath, Host.Saved().DatabaseName);
+        }
+
+        static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true).Single();
+        }
+
+        static void Type(Form form, string name, string text) { Find<Control>(form, name).Text = text; }
+        static void Click(Form form, string name) { Find<Button>(form, name).PerformClick(); }
+
+        /// <summary>
+        /// The text of a Mono message box.
+        /// </summary>
+        static string TextOf(Form box)
+        {
+            FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            return text != null ? (string)text.GetValue(box) : box.Text;
+        }
+
+        /// <summary>
+        /// Shows the screen's form modally, as the program does, and runs steps on it once shown;
+        /// a form the steps leave open is closed. Returns the form's result.
+        /// </summary>
+        static DialogResult Run(Form form, Action<Form> steps)
+        {
+            DialogResult result = DialogResult.None;
+            Guard(() =>
+            {
+                Exception failure = null;
+                form.Shown += (s, e) =>
+                {
+                    try { steps(form); }
+                    catch (Exception ex) { failure = ex; }
+                    if (form.DialogResult == DialogResult.None)
+                        form.Close();
+                };
+                result = form.ShowDialog();
+                if (failure != null)
+                    throw new Exception("A step failed: " + failure.Message, failure);
+            });
+            return result;
+        }
+
+        /// <summary>
+        /// Runs act; a dialog still unanswered after a minute is closed and fails the test.
+        /// </summary>
+        static void Guard(Action act)
+        {
+            bool timedOut = false;
+            Timer watchdog = new Timer { Interval = 60000 };
+            watchdog.Tick += (s, e) =>
+            {
+                watchdog.Stop();
+                timedOut = true;
+                foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
+                    f.Close();
+            };
+            watchdog.Start();
+            try { act(); }
+            finally { watchdog.Stop(); }
+            Assert.False(timedOut, "a dialog was left unanswered");
+        }
+    }
+}
