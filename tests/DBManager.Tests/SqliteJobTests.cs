@@ -195,7 +195,7 @@ namespace DBManager.Tests
         }
 
         [Fact]
-        public void UpToDateComparesWithTheTemplateAndRefusesABadDate()
+        public void UpToDateIsFalseForAnUnparsableDate()
         {
             Host.Start(Global.Config.eDBType.SQLite);
             Assert.False(Global.newDB.UpToDate("not a date"));
