@@ -84,21 +84,7 @@ namespace DBManager.Tests
         public void TransactionsCommitAndRollBack()
         {
             Host.Start(Access);
-            foreach (bool commit in new[] { true, false })
-            {
-                Global.newDB.BeginTransaction();
-                DbCommand cmd = Global.newDB.GetCommand();
-                Global.newDB.ConfigConnection(cmd);
-                cmd.CommandText = "INSERT INTO Versions (Version) VALUES (@Version)";
-                Global.newDB.AddParameter(cmd, "Version", commit ? "kept" : "gone");
-                cmd.ExecuteNonQuery();
-                if (commit)
-                    Global.newDB.CommitTransaction();
-                else
-                    Global.newDB.RollbackTransaction();
-            }
-            Assert.Equal(1, Query("SELECT * FROM Versions WHERE Version='kept'").Rows.Count);
-            Assert.Equal(0, Query("SELECT * FROM Versions WHERE Version='gone'").Rows.Count);
+            SqliteJobTests.CommitOneRowAndRollBackAnother();
         }
 
         [Fact]

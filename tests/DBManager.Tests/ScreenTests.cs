@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -56,13 +55,10 @@ namespace DBManager.Tests
         {
             string current = Host.Start(type);
             string backup = Path.Combine(Host.Folder, "backup" + Path.GetExtension(current));
-            string backupList = Path.Combine(Application.StartupPath, "db", "BackUp_List.adt");
-            string kept = Path.Combine(Host.Folder, "BackUp_List.kept");
-            CopyDatabase(backupList, kept);
             string failed = null, restored = null;
             Setting setting = new Setting();
-            DialogResult result;
-            try
+            DialogResult result = DialogResult.None;
+            TemplateJobTests.WithBackupList(() =>
             {
                 result = Run(Global.newDB.Dialog.BackupDB, form =>
                 {
@@ -86,12 +82,7 @@ namespace DBManager.Tests
                     Click(form, "btnRestore");
                 });
                 setting.Load();
-            }
-            finally
-            {
-                SQLiteConnection.ClearAllPools();
-                CopyDatabase(kept, backupList);
-            }
+            });
 
             Assert.Equal("ไม่สามารถสำรองไฟล์ฐานข้อมูลได้", failed);
             Assert.Equal(File.ReadAllBytes(current), File.ReadAllBytes(backup));
@@ -202,29 +193,8 @@ namespace DBManager.Tests
         /// </summary>
         static string WithoutVersion(string file)
         {
-            using (SQLiteConnection con = new SQLiteConnection("Data Source=" + file))
-            {
-                con.Open();
-                using (SQLiteCommand cmd = new SQLiteCommand("DELETE FROM Versions", con))
-                    cmd.ExecuteNonQuery();
-            }
-            SQLiteConnection.ClearAllPools();
+            SqliteJobTests.Sql(file, "DELETE FROM Versions");
             return file;
-        }
-
-        /// <summary>
-        /// Copies a SQLite file through SQLite itself: with MONO_IOMAP=all and both db/ and DB/
-        /// beside the program, Mono may write a file meant for db/ into DB/.
-        /// </summary>
-        static void CopyDatabase(string from, string to)
-        {
-            using (SQLiteConnection source = new SQLiteConnection("Data Source=" + from))
-            using (SQLiteConnection target = new SQLiteConnection("Data Source=" + to))
-            {
-                source.Open();
-                target.Open();
-                source.BackupDatabase(target, "main", "main", -1, null, 0);
-            }
         }
 
         static string SavedFile()

@@ -99,6 +99,15 @@ namespace DBManager.Tests
         public void TransactionsCommitAndRollBack()
         {
             Host.Start(Global.Config.eDBType.SQLite);
+            CommitOneRowAndRollBackAnother();
+        }
+
+        /// <summary>
+        /// Inserts a row in a committed transaction and one in a rolled-back transaction, each
+        /// command joining it through ConfigConnection; only the committed row stays.
+        /// </summary>
+        internal static void CommitOneRowAndRollBackAnother()
+        {
             foreach (bool commit in new[] { true, false })
             {
                 Global.newDB.BeginTransaction();
