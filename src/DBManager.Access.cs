@@ -603,12 +603,12 @@ namespace Drarivan.C
                         try
                         {
                             AddDefaultColumnValue(TableName, (string)dr["Column_Name"], BeginTransaction());
-                            // Committing through _Trans leaves the shared connection open.
-                            // finishTransaction is not called here.
-                            _Trans.Commit();
+                            // Ended as every other caller ends it, so no finished transaction
+                            // stays active for later commands.
+                            CommitTransaction();
                         }catch(Exception ex)
                         {
-                            _Trans.Rollback();
+                            RollbackTransaction();
                             throw ex;
                         }
                         AddPrimaryColumn(TableName, (string)dr["Column_Name"]);

@@ -103,10 +103,13 @@ namespace Drarivan.C
                 cmd.Parameters.Add(pVersion);
                 try
                 {
-                    if (!cmd.ExecuteReader().Read())
+                    IDataReader reader = cmd.ExecuteReader();
+                    if (!reader.Read())
                     {
                         pVersion.Value = (Version ?? "").Replace(Global.Config.ProductVersion, "V " + Global.Config.ProductVersion);
-                        // The connection is reopened because the first reader still holds it.
+                        // The first reader is closed before the retry: a provider such as SQLite
+                        // refuses a second reader on a command whose first one is still open.
+                        reader.Close();
                         cmd.Connection.Close();
                         cmd.Connection.Open();
                         return cmd.ExecuteReader().Read();

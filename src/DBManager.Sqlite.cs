@@ -626,10 +626,10 @@ namespace Drarivan.C
                         try
                         {
                             AddDefaultColumnValue(TableName, (string)dr["Column_Name"], BeginTransaction());
-                            _Trans.Commit();
+                            CommitTransaction();
                         }catch(Exception ex)
                         {
-                            _Trans.Rollback();
+                            RollbackTransaction();
                             throw ex;
                         }
                         AddPrimaryColumn(TableName, (string)dr["Column_Name"]);

@@ -18,6 +18,16 @@ namespace DBManager.Tests
     {
         public static string Folder { get; private set; }
 
+        /// <summary>
+        /// The host program's assembly, where DBManager looks for a product's data objects
+        /// (Shop.C.DataObject.Products), is the test assembly.
+        /// </summary>
+        static Host()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+                new System.Reflection.AssemblyName(e.Name).Name == "Drarivan.Shop.C" ? typeof(Host).Assembly : null;
+        }
+
         public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "dbm-" + Guid.NewGuid().ToString("N"));

@@ -58,6 +58,15 @@ namespace DBManager.Tests
         }
 
         [Fact]
+        public void AVersionRowWithVBeforeTheVersionIsAccepted()
+        {
+            Host.Start(Global.Config.eDBType.SQLite);
+            string file = Host.NewSqlite("v.db");
+            Sql(file, "UPDATE Versions SET Version='Drarivan Shop Manager V 4.5'");
+            Assert.True(Global.newDB.TestConnectDB(file));
+        }
+
+        [Fact]
         public void RunsAQueryWithParameters()
         {
             Host.Start(Global.Config.eDBType.SQLite);

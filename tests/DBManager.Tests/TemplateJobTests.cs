@@ -20,6 +20,27 @@ namespace DBManager.Tests
         internal const string VersionName = "Drarivan Shop Manager 4.5";
         internal static readonly DateTime TemplateDate = new DateTime(2026, 8, 1);
 
+        internal static string TemplateFile
+        {
+            get { return Path.Combine(Application.StartupPath, "db", "Template.adt"); }
+        }
+
+        /// <summary>
+        /// Runs test with a table that create makes in the shared template, and drops it after.
+        /// </summary>
+        internal static void WithTemplateTable(string table, string create, Action test)
+        {
+            SqliteJobTests.Sql(TemplateFile, create);
+            try
+            {
+                test();
+            }
+            finally
+            {
+                SqliteJobTests.Sql(TemplateFile, "DROP TABLE [" + table + "]");
+            }
+        }
+
         internal static string BackupListFile
         {
             get { return Path.Combine(Application.StartupPath, "db", "BackUp_List.adt"); }
@@ -130,6 +151,26 @@ namespace DBManager.Tests
             Assert.Equal(new[] { "Version", "UpdateDate" },
                 Read(file, "PRAGMA table_info(Versions)").Rows.Cast<DataRow>().Select(r => (string)r["name"]));
             Assert.Equal(VersionName, Read(file, "SELECT Version FROM Versions").Rows[0][0]);
+        }
+
+        [Theory]
+        [InlineData(Global.Config.eDBType.SQLite)]
+        [InlineData(Global.Config.eDBType.Access)]
+        public void UpdateTableNumbersANewKeyAndEndsItsTransaction(Global.Config.eDBType type)
+        {
+            Host.Start(type, () =>
+            {
+                string f = type == Global.Config.eDBType.SQLite ? Host.NewSqlite() : Host.NewAccess();
+                SqliteJobTests.Sql(f, "CREATE TABLE Products ([Name] TEXT(50)); INSERT INTO Products VALUES ('a'), ('b')");
+                return f;
+            });
+            WithTemplateTable("Products", "CREATE TABLE Products ([ID] INTEGER, [Name] TEXT(50), PRIMARY KEY ([ID]))", () =>
+            {
+                Global.newDB.UpdateTable("Products");
+                Assert.Null(Global.newDB.GetActiveTransaction());
+                Assert.Equal(new[] { "1 a", "2 b" }, SqliteJobTests.Query("SELECT ID, Name FROM Products ORDER BY Name").Rows
+                    .Cast<DataRow>().Select(r => r[0] + " " + r[1]));
+            });
         }
 
         [Fact]
