@@ -2,114 +2,44 @@
 // Mono has no OleDb and there is no Jet here, so an "Access file" is a SQLite file.
 using System.Data.Common;
 using System.Data.SQLite;
+using StandIn;
 
 namespace System.Data.OleDb
 {
-    /// <summary>Runs its Jet SQL, translated by <see cref="JetSql"/>, as a SQLite command. Parameters bind by name.</summary>
-    public sealed class OleDbCommand : DbCommand
+    /// <summary>Runs its Jet SQL, translated by <see cref="JetSql"/>, as a SQLite command.</summary>
+    public sealed class OleDbCommand : SQLiteBackedCommand<OleDbConnection, OleDbTransaction, OleDbParameter, OleDbParameterCollection>
     {
-        private readonly OleDbParameterCollection _parameters = new OleDbParameterCollection();
-
-        public override string CommandText { get; set; } = "";
-
-        public override int CommandTimeout { get; set; }
-
-        public override CommandType CommandType { get; set; } = CommandType.Text;
-
-        public override bool DesignTimeVisible { get; set; }
-
-        public override UpdateRowSource UpdatedRowSource { get; set; }
-
-        public new OleDbConnection Connection { get; set; }
-
-        public new OleDbTransaction Transaction { get; set; }
-
-        public new OleDbParameterCollection Parameters => _parameters;
-
-        protected override DbConnection DbConnection
+        protected override string Translate(SQLiteConnection connection, SQLiteTransaction transaction, string sql)
         {
-            get => Connection;
-            set => Connection = (OleDbConnection)value;
-        }
-
-        protected override DbTransaction DbTransaction
-        {
-            get => Transaction;
-            set => Transaction = (OleDbTransaction)value;
-        }
-
-        protected override DbParameterCollection DbParameterCollection => _parameters;
-
-        public override void Cancel() { }
-
-        public override void Prepare() { }
-
-        protected override DbParameter CreateDbParameter()
-        {
-            return new OleDbParameter();
-        }
-
-        public override int ExecuteNonQuery()
-        {
-            using (SQLiteCommand command = CreateSQLiteCommand())
-                return command == null ? 0 : command.ExecuteNonQuery();
-        }
-
-        public override object ExecuteScalar()
-        {
-            using (SQLiteCommand command = CreateSQLiteCommand())
-                return command?.ExecuteScalar();
-        }
-
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
-        {
-            DbDataReader reader = CreateSQLiteCommand().ExecuteReader(behavior);
-            Connection.Readers.RemoveAll(r => r.IsClosed);
-            Connection.Readers.Add(reader);
-            return reader;
-        }
-
-        /// <summary>The SQLite command for the translated text; null when the translation already did all the work.</summary>
-        private SQLiteCommand CreateSQLiteCommand()
-        {
-            if (Connection == null || Connection.State != ConnectionState.Open)
-                throw new InvalidOperationException("The command needs an open connection.");
-            SQLiteTransaction transaction = Transaction?.Inner;
-            string sql = JetSql.Translate(Connection.Inner, transaction, CommandText);
-            if (sql == "")
-                return null;
-            SQLiteCommand command = new SQLiteCommand(sql, Connection.Inner, transaction);
-            foreach (OleDbParameter parameter in _parameters)
-                command.Parameters.Add(new SQLiteParameter(parameter.ParameterName, parameter.Value ?? DBNull.Value));
-            return command;
+            return JetSql.Translate(connection, transaction, sql);
         }
     }
 
-    /// <summary>Fill, FillSchema and Update come from DbDataAdapter; the commands live in the base.</summary>
-    public sealed class OleDbDataAdapter : DbDataAdapter
+    public sealed class OleDbDataAdapter : SQLiteBackedDataAdapter<OleDbCommand>
     {
-        public new OleDbCommand SelectCommand
+        /// <summary>
+        /// Jet reports an autonumber column (here declared COUNTER) as AutoIncrement, which
+        /// SQLite's own schema does not.
+        /// </summary>
+        protected override DataTable FillSchema(DataTable dataTable, SchemaType schemaType, IDbCommand command, CommandBehavior behavior)
         {
-            get => (OleDbCommand)base.SelectCommand;
-            set => base.SelectCommand = value;
-        }
-
-        public new OleDbCommand InsertCommand
-        {
-            get => (OleDbCommand)base.InsertCommand;
-            set => base.InsertCommand = value;
-        }
-
-        public new OleDbCommand UpdateCommand
-        {
-            get => (OleDbCommand)base.UpdateCommand;
-            set => base.UpdateCommand = value;
-        }
-
-        public new OleDbCommand DeleteCommand
-        {
-            get => (OleDbCommand)base.DeleteCommand;
-            set => base.DeleteCommand = value;
+            DataTable dt = base.FillSchema(dataTable, schemaType, command, behavior);
+            bool closed = command.Connection.State == ConnectionState.Closed;
+            if (closed)
+                command.Connection.Open();
+            try
+            {
+                using (IDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly))
+                    for (int i = 0; i < reader.FieldCount; i++)
+                        if (JetSql.IsAutoNumber(reader.GetDataTypeName(i)) && dt.Columns.Contains(reader.GetName(i)))
+                            dt.Columns[reader.GetName(i)].AutoIncrement = true;
+            }
+            finally
+            {
+                if (closed)
+                    command.Connection.Close();
+            }
+            return dt;
         }
     }
 }
