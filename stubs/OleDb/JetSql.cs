@@ -13,7 +13,8 @@ namespace System.Data.OleDb
     /// (the connection maps them to CLR types) except AUTOINCREMENT, which becomes COUNTER with a
     /// trigger that numbers rows inserted with a null value. ALTER of a column type and ADD
     /// PRIMARY/FOREIGN KEY rebuild the table; a [;DATABASE=file;PWD=...].Table reference is read
-    /// from a TEMP copy of that table, since SQLite cannot ATTACH inside a transaction.
+    /// from a TEMP copy of that table, since SQLite cannot ATTACH inside a transaction. The SQL
+    /// Server stand-in shares the table rebuild (ReadShape, Rebuild) and the autonumber triggers.
     /// </summary>
     internal static class JetSql
     {
@@ -48,25 +49,33 @@ namespace System.Data.OleDb
             {
                 // SQLite cannot drop a column that a trigger names, so an autonumber's trigger goes first.
                 string column = Unquote(Definition.Match(rest).Groups["c"].Value);
-                ExecuteAtomic(connection, transaction, "DROP TRIGGER IF EXISTS " + TriggerName(table, column)
-                    + ";\nALTER TABLE [" + table + "] DROP COLUMN [" + column + "]");
+                ExecuteAtomic(connection, transaction, "DROP TRIGGER IF EXISTS [" + TriggerName(table, column)
+                    + "];\nALTER TABLE [" + table + "] DROP COLUMN [" + column + "]");
+                return "";
             }
-            else if (verb == "ALTER")
+            if (verb == "ADD" && !PrimaryKey.IsMatch(rest) && !ForeignKey.IsMatch(rest))
             {
-                Dictionary<string, string> types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                ExecuteAtomic(connection, transaction, string.Join(";\n", Split(rest).Select(d => AddColumnSql(table, d))));
+                return "";
+            }
+            TableShape shape = ReadShape(connection, transaction, table);
+            if (verb == "ALTER")
                 foreach (string definition in Split(rest))
                 {
                     Match column = Definition.Match(definition);
-                    types[Unquote(column.Groups["c"].Value)] = column.Groups["type"].Value;
+                    ColumnShape changed = shape.Column(Unquote(column.Groups["c"].Value));
+                    changed.Type = SQLiteType(column.Groups["type"].Value);
+                    changed.AutoNumber = IsAutoNumber(changed.Type);
                 }
-                Rebuild(connection, transaction, table, types, null, null);
-            }
             else if ((match = PrimaryKey.Match(rest)).Success)
-                Rebuild(connection, transaction, table, null, Split(match.Groups["columns"].Value).Select(Unquote).ToList(), null);
-            else if (ForeignKey.IsMatch(rest))
-                Rebuild(connection, transaction, table, null, null, rest);
+            {
+                if (shape.Key.Count > 0)
+                    throw new InvalidOperationException("Table '" + table + "' already has a primary key.");
+                shape.Key.AddRange(Split(match.Groups["columns"].Value).Select(Unquote));
+            }
             else
-                ExecuteAtomic(connection, transaction, string.Join(";\n", Split(rest).Select(d => AddColumnSql(table, d))));
+                shape.ForeignKeys.Add(rest);
+            Rebuild(connection, transaction, table, shape);
             return "";
         }
 
@@ -97,60 +106,71 @@ namespace System.Data.OleDb
             return IsAutoNumber(type) ? sql + ";\n" + AutoNumberTrigger(table, name) : sql;
         }
 
-        /// <summary>
-        /// Recreates the table with changed column types, a primary key or one more foreign key,
-        /// keeping its rows, keys, indexes and autonumbers, all or nothing.
-        /// </summary>
-        private static void Rebuild(SQLiteConnection connection, SQLiteTransaction transaction, string table,
-            Dictionary<string, string> types, List<string> primaryKey, string foreignKey)
+        /// <summary>The table's columns (an autonumber is a COUNTER or a column with its trigger), key and foreign keys.</summary>
+        internal static TableShape ReadShape(SQLiteConnection connection, SQLiteTransaction transaction, string table)
         {
-            List<string> definitions = new List<string>();
-            List<string> columns = new List<string>();
-            List<string> autoNumbers = new List<string>();
+            TableShape shape = new TableShape();
+            HashSet<string> triggers = new HashSet<string>(Rows(connection, transaction,
+                "SELECT name FROM sqlite_master WHERE type = 'trigger' AND tbl_name = '" + table.Replace("'", "''") + "'")
+                .Select(r => (string)r[0]), StringComparer.OrdinalIgnoreCase);
             SortedList<long, string> keys = new SortedList<long, string>();
             // table_info: cid, name, type, notnull, dflt_value, pk
             foreach (object[] column in Rows(connection, transaction, "PRAGMA table_info([" + table + "])"))
             {
                 string name = (string)column[1];
-                string type = types != null && types.TryGetValue(name, out string jetType) ? SQLiteType(jetType) : (string)column[2];
-                definitions.Add("[" + name + "] " + type + (Convert.ToInt64(column[3]) != 0 ? " NOT NULL" : "")
-                    + (column[4] is DBNull ? "" : " DEFAULT " + column[4]));
-                columns.Add("[" + name + "]");
+                string type = (string)column[2];
+                shape.Columns.Add(new ColumnShape { Name = name, Type = type, NotNull = Convert.ToInt64(column[3]) != 0, Default = column[4],
+                    AutoNumber = IsAutoNumber(type) || triggers.Contains(TriggerName(table, name)) });
                 if (Convert.ToInt64(column[5]) > 0)
                     keys.Add(Convert.ToInt64(column[5]), name);
-                if (IsAutoNumber(type))
-                    autoNumbers.Add(name);
             }
-            if (columns.Count == 0)
+            if (shape.Columns.Count == 0)
                 throw new InvalidOperationException("Table '" + table + "' does not exist.");
-            if (primaryKey != null && keys.Count > 0)
-                throw new InvalidOperationException("Table '" + table + "' already has a primary key.");
-            IEnumerable<string> key = primaryKey ?? keys.Values.ToList();
-            if (key.Any())
-                definitions.Add("PRIMARY KEY (" + string.Join(", ", key.Select(k => "[" + k + "]")) + ")");
+            shape.Key.AddRange(keys.Values);
             // foreign_key_list: id, seq, table, from, to, on_update, on_delete, match
             foreach (IGrouping<long, object[]> reference in Rows(connection, transaction, "PRAGMA foreign_key_list([" + table + "])")
                 .GroupBy(r => Convert.ToInt64(r[0])))
             {
                 object[] first = reference.First();
-                definitions.Add("FOREIGN KEY (" + string.Join(", ", reference.Select(r => "[" + r[3] + "]")) + ") REFERENCES ["
+                shape.ForeignKeys.Add("FOREIGN KEY (" + string.Join(", ", reference.Select(r => "[" + r[3] + "]")) + ") REFERENCES ["
                     + first[2] + "] (" + string.Join(", ", reference.Select(r => "[" + r[4] + "]")) + ") ON UPDATE "
                     + first[5] + " ON DELETE " + first[6]);
             }
-            if (foreignKey != null)
-                definitions.Add(foreignKey);
+            return shape;
+        }
 
+        /// <summary>The CREATE TABLE statement of a shape; its autonumbers' triggers are <see cref="Triggers"/>.</summary>
+        internal static string CreateSql(string table, TableShape shape)
+        {
+            IEnumerable<string> definitions = shape.Columns.Select(c => "[" + c.Name + "] " + c.Type + (c.NotNull ? " NOT NULL" : "")
+                + (c.Default == null || c.Default is DBNull ? "" : " DEFAULT " + c.Default));
+            if (shape.Key.Count > 0)
+                definitions = definitions.Concat(new[] { "PRIMARY KEY (" + string.Join(", ", shape.Key.Select(k => "[" + k + "]")) + ")" });
+            return "CREATE TABLE [" + table + "] (" + string.Join(", ", definitions.Concat(shape.ForeignKeys)) + ")";
+        }
+
+        internal static string Triggers(string table, TableShape shape)
+        {
+            return string.Concat(shape.Columns.Where(c => c.AutoNumber).Select(c => ";\n" + AutoNumberTrigger(table, c.Name)));
+        }
+
+        /// <summary>
+        /// Recreates the table in a new shape, keeping the rows of the columns it keeps, its
+        /// indexes and autonumbers, all or nothing.
+        /// </summary>
+        internal static void Rebuild(SQLiteConnection connection, SQLiteTransaction transaction, string table, TableShape shape)
+        {
+            HashSet<string> existing = new HashSet<string>(ReadShape(connection, transaction, table).Columns.Select(c => c.Name), StringComparer.OrdinalIgnoreCase);
+            string columns = string.Join(", ", shape.Columns.Where(c => existing.Contains(c.Name)).Select(c => "[" + c.Name + "]"));
             StringBuilder sql = new StringBuilder("PRAGMA legacy_alter_table = ON;\n")
-                .Append("CREATE TABLE [jet_rebuild] (").Append(string.Join(", ", definitions)).Append(");\n")
-                .Append("INSERT INTO [jet_rebuild] (").Append(string.Join(", ", columns)).Append(") SELECT ")
-                .Append(string.Join(", ", columns)).Append(" FROM [").Append(table).Append("];\n")
+                .Append(CreateSql("jet_rebuild", shape)).Append(";\n")
+                .Append("INSERT INTO [jet_rebuild] (").Append(columns).Append(") SELECT ").Append(columns).Append(" FROM [").Append(table).Append("];\n")
                 .Append("DROP TABLE [").Append(table).Append("];\n")
                 .Append("ALTER TABLE [jet_rebuild] RENAME TO [").Append(table).Append("]");
             foreach (object[] index in Rows(connection, transaction,
                 "SELECT sql FROM sqlite_master WHERE type = 'index' AND sql IS NOT NULL AND tbl_name = '" + table.Replace("'", "''") + "'"))
                 sql.Append(";\n").Append(index[0]);
-            foreach (string name in autoNumbers)
-                sql.Append(";\n").Append(AutoNumberTrigger(table, name));
+            sql.Append(Triggers(table, shape));
 
             ExecuteAtomic(connection, transaction, sql.ToString());
         }
@@ -198,12 +218,12 @@ namespace System.Data.OleDb
 
         private static string TriggerName(string table, string column)
         {
-            return "[" + table + "_" + column + "_autonumber]";
+            return table + "_" + column + "_autonumber";
         }
 
         private static string AutoNumberTrigger(string table, string column)
         {
-            return "CREATE TRIGGER " + TriggerName(table, column) + " AFTER INSERT ON [" + table + "] WHEN NEW.[" + column
+            return "CREATE TRIGGER [" + TriggerName(table, column) + "] AFTER INSERT ON [" + table + "] WHEN NEW.[" + column
                 + "] IS NULL BEGIN UPDATE [" + table + "] SET [" + column + "] = (SELECT IFNULL(MAX([" + column + "]), 0) + 1 FROM ["
                 + table + "]) WHERE rowid = NEW.rowid; END";
         }
@@ -269,5 +289,28 @@ namespace System.Data.OleDb
                 }
             return rows;
         }
+    }
+
+    /// <summary>A table's columns, primary key and foreign keys (as their SQL): what Rebuild writes.</summary>
+    internal sealed class TableShape
+    {
+        internal readonly List<ColumnShape> Columns = new List<ColumnShape>();
+        internal readonly List<string> Key = new List<string>();
+        internal readonly List<string> ForeignKeys = new List<string>();
+
+        internal ColumnShape Column(string name)
+        {
+            return Columns.FirstOrDefault(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException("Column '" + name + "' does not exist.");
+        }
+    }
+
+    internal sealed class ColumnShape
+    {
+        internal string Name;
+        internal string Type;
+        internal bool NotNull;
+        internal object Default;
+        internal bool AutoNumber;
     }
 }
