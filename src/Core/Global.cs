@@ -128,17 +128,17 @@ namespace Drarivan.C.Core
         {
             /// <summary>
             /// The file itself when it does not exist, else the first free "Copy of name",
-            /// "Copy (2) of name", ... in the same folder.
+            /// "Copy (2) of name", ... in the same folder. The name begins after the last '\' or
+            /// '/': the program joins its paths with '\'.
             /// </summary>
             public static string CopyOfFileName(string file)
             {
                 if (!File.Exists(file))
                     return file;
-                string folder = Path.GetDirectoryName(file);
-                string name = Path.GetFileName(file);
-                string copy = Path.Combine(folder, "Copy of " + name);
+                int name = file.LastIndexOfAny(new[] { '\\', '/' }) + 1;
+                string copy = file.Insert(name, "Copy of ");
                 for (int i = 2; File.Exists(copy); i++)
-                    copy = Path.Combine(folder, "Copy (" + i + ") of " + name);
+                    copy = file.Insert(name, "Copy (" + i + ") of ");
                 return copy;
             }
         }
