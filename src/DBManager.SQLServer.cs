@@ -166,7 +166,7 @@ namespace Drarivan.C
                 string strProdName = LinkDB.ProductName.Substring(0, LinkDB.ProductName.Length - 3);
                 string version = LinkDB.ProductName.Substring(LinkDB.ProductName.Length -2, 2);
                 version = version.Insert(1, ".");
-                return TestConnect(LinkDB.DatabaseName, LinkDB.ServerName, strProdName,version);
+                return TestConnect(LinkDB.DatabaseName, LinkDB.ServerName, strProdName,version, "");
             }
             /// <summary>
             /// Opens the given database on the shared SQL Server connection and checks its Versions
