@@ -5,6 +5,7 @@ using System.Windows.Forms;
 
 using Drarivan.C.Core;
 using Drarivan.C.FileSetting;
+using Microsoft.SqlServer.Management.Smo;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -49,17 +50,47 @@ namespace DBManager.Tests
         public static string NewAccess(string name = "shop.mdb") { return CopyOf("db/Template.adt", name); }
 
         /// <summary>
-        /// Starts the "program" on a new folder with dbFile made by makeDB as its current database.
+        /// This machine's SQL Server instance ASDB2005, the code's default: on the stand-in, a
+        /// folder server/ASDB2005 in the test folder, named by SQLSERVER_STANDIN_DIR.
+        /// </summary>
+        public static string SqlServer
+        {
+            get { return Environment.MachineName + "\\ASDB2005"; }
+        }
+
+        /// <summary>
+        /// A database on SqlServer restored from the shipped DB/New.bak, its files in the test
+        /// folder; returns its name.
+        /// </summary>
+        public static string NewSqlServer(string name = "Shop")
+        {
+            string server = Path.Combine(Folder, "server");
+            Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", server);
+            Directory.CreateDirectory(Path.Combine(server, "ASDB2005"));
+            Restore restore = new Restore { Database = name };
+            restore.Devices.AddDevice(Path.Combine(Application.StartupPath, "DB", "New.bak"), DeviceType.File);
+            restore.RelocateFiles.Add(new RelocateFile { LogicalFileName = "New", PhysicalFileName = Folder + "\\" + name + ".mdf" });
+            restore.RelocateFiles.Add(new RelocateFile { LogicalFileName = "New_log", PhysicalFileName = Folder + "\\" + name + "_log.ldf" });
+            restore.SqlRestore(new Server(SqlServer));
+            return name;
+        }
+
+        /// <summary>
+        /// Starts the "program" on a new folder with the database made by makeDB (a file, or on
+        /// SQL Server a database name) as its current database.
         /// </summary>
         public static string Start(Global.Config.eDBType type, Func<string> makeDB = null,
             Global.Config.eEdition edition = Global.Config.eEdition.Professional)
         {
             Folder = NewFolder();
-            string dbFile = makeDB != null ? makeDB() : (type == Global.Config.eDBType.Access ? NewAccess() : NewSqlite());
+            string dbFile = makeDB != null ? makeDB() : type == Global.Config.eDBType.Access ? NewAccess()
+                : type == Global.Config.eDBType.SQLServer ? NewSqlServer() : NewSqlite();
             Global.Config.dbSettingFile = Path.Combine(Folder, "DBSetting.xml");
             DB setting = new DB(Global.Config.dbSettingFile);
             setting.currentDBConnection.CreateFilePath = Path.GetDirectoryName(dbFile);
             setting.currentDBConnection.DatabaseName = Path.GetFileName(dbFile);
+            if (type == Global.Config.eDBType.SQLServer)
+                setting.currentDBConnection.ServerName = SqlServer;
             setting.Save();
             Global.Config.DatabaseType = type;
             Global.Config.CompanyName = "Drarivan";
