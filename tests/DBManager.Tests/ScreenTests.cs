@@ -19,6 +19,7 @@ namespace DBManager.Tests
     {
         const Global.Config.eDBType SQLite = Global.Config.eDBType.SQLite;
         const Global.Config.eDBType Access = Global.Config.eDBType.Access;
+        const Global.Config.eDBType SQLServer = Global.Config.eDBType.SQLServer;
 
         [Theory]
         [InlineData(SQLite)]
@@ -165,20 +166,76 @@ namespace DBManager.Tests
         }
 
         [Fact]
-        public void SqlServerScreensOpen()
+        public void SqlServerConnectScreenListsTheDatabasesThatPassTheCheckAndSavesThePick()
         {
-            Host.Start(Global.Config.eDBType.SQLServer);
-            bool connect = false, newDB = false, opened = false;
+            Host.Start(SQLServer);
+            Host.NewSqlServer("Other");
+            SqlServerJobTests.Sql(Host.NewSqlServer("Old"), "DELETE FROM Versions");
+            string[] servers = null, databases = null;
 
-            Run(Global.newDB.Dialog.DBConnect, form => connect = form.Controls.Find("cboDatabase", true).Any());
-            Guard(() =>
+            DialogResult result = Run(Global.newDB.Dialog.DBConnect, form =>
             {
-                Host.Answer(DialogResult.Cancel, seen: form => newDB = form.Controls.Find("txtDatabaseName", true).Any());
-                opened = Global.newDB.Dialog.NewDB();
+                servers = DropDown(form, "cboServer");
+                Type(form, "cboServer", servers.First());
+                databases = DropDown(form, "cboDatabase");
+                Type(form, "cboDatabase", "Other");
+                Click(form, "btnConnect");
             });
 
-            Assert.True(connect);
-            Assert.True(opened && newDB);
+            Assert.Equal(new[] { Host.SqlServer }, servers);
+            Assert.Equal(new[] { "Other", "Shop" }, databases);
+            Assert.Equal(DialogResult.OK, result);
+            Assert.Equal(Host.SqlServer + " Other", Host.Saved().ServerName + " " + Host.Saved().DatabaseName);
+        }
+
+        [Fact]
+        public void SqlServerNewDBScreenMakesAConnectableDatabaseInTheChosenFolder()
+        {
+            Host.Start(SQLServer);
+
+            Guard(() =>
+            {
+                OnNextForm(form =>
+                {
+                    Type(form, "cboServer", Host.SqlServer);
+                    Type(form, "txtDatabaseName", "NewShop");
+                    Type(form, "txtPath", Host.Folder);
+                    Click(form, "btnCreate");
+                });
+                Global.newDB.Dialog.NewDB();
+            });
+
+            Assert.True(File.Exists(Path.Combine(Host.Folder, "NewShop.mdf")));
+            Assert.True(Global.newDB.TestConnectDB("NewShop", Host.SqlServer));
+        }
+
+        [Fact]
+        public void SqlServerBackupScreenAwayFromTheServerSaysWhyAndOnlyRestores()
+        {
+            Host.Start(SQLServer);
+            string backup = Path.Combine(Host.Folder, "backup.bak");
+            Assert.True(Global.newDB.BackupTo(backup));
+            SqlServerJobTests.Sql("Shop", "DELETE FROM Versions");
+            string told = null, restored = null;
+            bool offersBackup = true;
+
+            Form screen = null;
+            using (Host.Answer(DialogResult.OK, seen: box => told = TextOf(box)))
+                screen = Global.newDB.Dialog.BackupDB;
+            DialogResult result = Run(screen, form =>
+            {
+                offersBackup = form.Controls.Find("btnBackup", true).Any();
+                Type(form, "txtRestoreFile", backup);
+                Host.Answer(DialogResult.OK, seen: box => restored = TextOf(box));
+                Click(form, "btnRestore");
+            });
+
+            // This machine's name is in lower case, so the screen does not take it for the server.
+            Assert.Equal("ไม่สามารถสำรองข้อมูลได้ เนื่องจากไม่ได้เปิดโปรแกรมจากเครื่อง Server", told);
+            Assert.False(offersBackup);
+            Assert.Equal("นำฐานข้อมูลกลับ สำเร็จ", restored);
+            Assert.Equal(DialogResult.OK, result);
+            Assert.True(Global.newDB.TestConnectDB());
         }
 
         // ---- helpers
@@ -208,6 +265,33 @@ namespace DBManager.Tests
         }
 
         static void Type(Form form, string name, string text) { Find<Control>(form, name).Text = text; }
+
+        /// <summary>
+        /// Opens the list of a combo box, as a click on its arrow does, and gives its items.
+        /// </summary>
+        static string[] DropDown(Form form, string name)
+        {
+            ComboBox combo = Find<ComboBox>(form, name);
+            typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(combo, new object[] { EventArgs.Empty });
+            return combo.Items.Cast<object>().Select(i => i.ToString()).ToArray();
+        }
+
+        /// <summary>
+        /// Runs steps on the next modal form the program shows.
+        /// </summary>
+        static void OnNextForm(Action<Form> steps)
+        {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Modal);
+                if (form == null)
+                    return;
+                timer.Stop();
+                steps(form);
+            };
+            timer.Start();
+        }
         static void Click(Form form, string name) { Find<Button>(form, name).PerformClick(); }
 
         /// <summary>
