@@ -8,7 +8,8 @@ namespace Example
 {
     /// <summary>
     /// The host's part: set Global.Config, open the connect screen, then test the database.
-    /// Arguments: the database type (SQLite, Access or SQLServer) and the setting file.
+    /// Arguments: the database type (SQLite, Access or SQLServer), the setting file, and "new" to
+    /// open the new database screen before the connect screen.
     /// </summary>
     static class Program
     {
@@ -21,6 +22,8 @@ namespace Example
             Global.Config.ProductName = "Shop";
             Global.Config.ProductVersion = "4.5";
 
+            if (args.Length > 2 && args[2] == "new")
+                Global.newDB.Dialog.NewDB();
             Global.newDB.Dialog.DBConnect.ShowDialog();
             Console.WriteLine("TestConnectDB: " + Global.newDB.TestConnectDB());
         }
