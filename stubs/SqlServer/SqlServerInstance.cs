@@ -157,7 +157,7 @@ namespace System.Data.SqlClient
         {
             lock (Sessions)
             {
-                Sessions.RemoveAll(s => !s.TryGetTarget(out SqlConnection c) || c.State != ConnectionState.Open);
+                Sessions.RemoveAll(s => !s.TryGetTarget(out SqlConnection c) || c == connection || c.State != ConnectionState.Open);
                 Sessions.Add(new WeakReference<SqlConnection>(connection));
             }
         }

@@ -92,7 +92,6 @@ namespace DBManager.Tests
         {
             Host.Start(SQLServer);
             Directory.Delete(Path.Combine(Host.Folder, "server", "ASDB2005"), true);
-            Global.newDB.SqlDB.DBSetting.currentDBConnection.ServerName = "";
             bool offered = false;
             using (Host.Answer(DialogResult.No, seen: box => offered = true))
                 Assert.True(Global.newDB.SqlDB.IsConfigDB());
@@ -265,6 +264,12 @@ namespace DBManager.Tests
             DbCommand cmd = Global.newDB.GetCommand(Global.Config.eDBType.Web);
             cmd.CommandText = "SELECT Version FROM Versions";
             Assert.Equal("Web", Global.newDB.Execute(cmd, null, Global.Config.eDBType.Web).Rows[0][0]);
+            using (DbConnection con = Global.newDB.GetConnection(Global.Config.eDBType.Web))
+            {
+                con.Open();
+                cmd.Connection = con;
+                Assert.Equal("Web", cmd.ExecuteScalar());
+            }
         }
     }
 }
