@@ -72,24 +72,29 @@ namespace System.Data.SqlClient
             }
         }
 
-        /// <summary>The catalog, made on first use.</summary>
+        /// <summary>The catalog's file, made on first use.</summary>
         internal string Master()
         {
-            string master = Folder + "\\master.mdf";
-            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + Native(master)))
-            {
-                connection.Open();
-                Execute(connection, "CREATE TABLE IF NOT EXISTS databases (name TEXT PRIMARY KEY COLLATE NOCASE, "
-                    + "data_name TEXT, data_file TEXT, log_name TEXT, log_file TEXT)");
-            }
-            return master;
+            OpenCatalog().Dispose();
+            return MasterFile;
+        }
+
+        private string MasterFile => Folder + "\\master.mdf";
+
+        private SQLiteConnection OpenCatalog()
+        {
+            SQLiteConnection connection = new SQLiteConnection("Data Source=" + Native(MasterFile));
+            connection.Open();
+            Execute(connection, "CREATE TABLE IF NOT EXISTS databases (name TEXT PRIMARY KEY COLLATE NOCASE, "
+                + "data_name TEXT, data_file TEXT, log_name TEXT, log_file TEXT)");
+            return connection;
         }
 
         /// <summary>The databases of the catalog, or the one named; names are case-insensitive.</summary>
         internal List<CatalogEntry> Databases(string name = null)
         {
             List<CatalogEntry> databases = new List<CatalogEntry>();
-            using (SQLiteConnection master = OpenFile(Master()))
+            using (SQLiteConnection master = OpenCatalog())
             using (SQLiteCommand command = new SQLiteCommand("SELECT name, data_name, data_file, log_name, log_file FROM databases "
                 + "WHERE @name IS NULL OR name = @name ORDER BY name", master))
             {
@@ -138,7 +143,7 @@ namespace System.Data.SqlClient
         /// <summary>Enters the database in the catalog, or replaces its entry.</summary>
         internal void Register(CatalogEntry entry)
         {
-            using (SQLiteConnection master = OpenFile(Master()))
+            using (SQLiteConnection master = OpenCatalog())
                 Execute(master, "INSERT OR REPLACE INTO databases VALUES (@p0, @p1, @p2, @p3, @p4)",
                     entry.Name, entry.DataName, entry.DataFile, entry.LogName, entry.LogFile);
         }
@@ -149,7 +154,7 @@ namespace System.Data.SqlClient
             CloseSessions(name);
             File.Delete(Native(entry.DataFile));
             File.Delete(Native(entry.LogFile));
-            using (SQLiteConnection master = OpenFile(Master()))
+            using (SQLiteConnection master = OpenCatalog())
                 Execute(master, "DELETE FROM databases WHERE name = @p0", name);
         }
 
