@@ -827,13 +827,14 @@ namespace Drarivan.C
                     cmd.CommandText = qry;
                     LinkDBCMD.CommandText = cmd.CommandText;
                     cmd = LinkDBCMD;
-                    // Parameters are attached directly, except when the configured backend is SQL
-                    // Server. In that case each one is re-created through AddParameter with the
-                    // name and value only.
+                    // A parameter of the configured provider cannot join the link's command, so
+                    // each one is re-created for the link's provider through AddParameter with
+                    // the name and value only.
+                    Global.Config.eDBType linkType = Global.Config.GetDBTypeEnum(Global.Config.usedLinkDB.DBType);
                     if(Global.Config.DatabaseType != Global.Config.eDBType.SQLServer)
                     {
                         for (int i = 0; i < ParameterCollection.Count; i++)
-                            cmd.Parameters.Add(ParameterCollection[i]);
+                            Global.newDB.AddParameter(cmd, ((IDataParameter)ParameterCollection[i]).ParameterName, ((IDataParameter)ParameterCollection[i]).Value, linkType);
                     }
                     else
                     {
@@ -842,7 +843,7 @@ namespace Drarivan.C
                             // This cast assumes every parameter came from SqlClient, which holds
                             // when the configured backend is SQL Server.
                             System.Data.SqlClient.SqlParameter p = (System.Data.SqlClient.SqlParameter)ParameterCollection[i];
-                            Global.newDB.AddParameter(cmd, p.ParameterName, p.Value);
+                            Global.newDB.AddParameter(cmd, p.ParameterName, p.Value, linkType);
 
                         }
 

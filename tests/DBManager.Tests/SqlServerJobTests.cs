@@ -118,6 +118,9 @@ namespace DBManager.Tests
             try
             {
                 Assert.Equal("Linked", Query("SELECT Version FROM Versions").Rows[0][0]);
+                SqliteJobTests.Sql(Host.NewSqlite("link.db"), "UPDATE Versions SET Version='SQLite link'");
+                Global.Config.usedLinkDB = new DB.LinkDB { DBType = "SQLite", ProductName = "Shop_45", CreateFilePath = Host.Folder, DatabaseName = "link.db" };
+                Assert.Single(Query("SELECT Version FROM Versions WHERE Version=@Version", "Version", "SQLite link").Rows);
             }
             finally
             {

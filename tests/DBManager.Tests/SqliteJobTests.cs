@@ -84,6 +84,9 @@ namespace DBManager.Tests
             Sql(link, "UPDATE Versions SET Version='Linked'");
             Global.Config.usedLinkDB = new DB.LinkDB { DBType = "SQLite", ProductName = "Shop_45", CreateFilePath = Host.Folder, DatabaseName = "link.db" };
             Assert.Equal("Linked", Query("SELECT Version FROM Versions").Rows[0][0]);
+            Sql(Host.NewAccess("link.mdb"), "UPDATE Versions SET Version='Access link'");
+            Global.Config.usedLinkDB = new DB.LinkDB { DBType = "Access", ProductName = "Shop_45", CreateFilePath = Host.Folder, DatabaseName = "link.mdb" };
+            Assert.Single(Query("SELECT Version FROM Versions WHERE Version=@Version", "Version", "Access link").Rows);
             Global.Config.usedLinkDB = null;
         }
 
