@@ -53,7 +53,7 @@ namespace Drarivan.C
                         DataTable dtP = t.GetTable(TableName, Template.eTableType.Primary);
                         if (pk != "")
                         {                            
-                            dv.RowFilter = String.Format(pk + "={0}", dr[pk]);
+                            dv.RowFilter = String.Format(pk + (dr[pk] is string ? "='{0}'" : "={0}"), dr[pk].ToString().Replace("'", "''"));
                             if (dv.Count == 0)
                             {
                                 dr.SetAdded();

@@ -138,6 +138,24 @@ namespace DBManager.Tests
         }
 
         [Fact]
+        public void CopyingNewDataOnlyAddsTheTemplateRowsWhoseTextKeyIsMissing()
+        {
+            string file = Host.Start(Global.Config.eDBType.SQLite, () =>
+            {
+                string f = Host.NewSqlite();
+                SqliteJobTests.Sql(f, "CREATE TABLE Products ([ID] TEXT(10) PRIMARY KEY, [Name] TEXT(50)); INSERT INTO Products VALUES ('a', 'kept')");
+                return f;
+            });
+            WithTemplateTable("Products", "CREATE TABLE Products ([ID] TEXT(10), [Name] TEXT(50), PRIMARY KEY ([ID]));"
+                + "INSERT INTO Products VALUES ('a', 'template'), ('b', 'new')", () =>
+            {
+                Global.newDB.CopyTable("Products", true);
+                Assert.Equal(new[] { "a kept", "b new" }, Read(file, "SELECT ID, Name FROM Products ORDER BY ID").Rows
+                    .Cast<DataRow>().Select(r => r[0] + " " + r[1]));
+            });
+        }
+
+        [Fact]
         public void UpdateTableAddsTheTemplateColumnTheTableLacks()
         {
             string file = Host.Start(Global.Config.eDBType.SQLite, () =>
