@@ -83,6 +83,7 @@ namespace Drarivan.C
                 OleDbConnection connection = new OleDbConnection(ConnectionString);
                 connection.Open();
                 DataTable dt = new DataTable();
+                using (connection)
                 switch (e)
                 {
                     case eTableType.Data:

@@ -138,7 +138,7 @@ namespace DBManager.Tests
         }
 
         [Fact]
-        public void CopyingNewDataOnlyAddsTheTemplateRowsWhoseTextKeyIsMissing()
+        public void CopyingNewDataOnlyAddsTheMissingTextKeysAndClosesTheTemplate()
         {
             string file = Host.Start(Global.Config.eDBType.SQLite, () =>
             {
@@ -149,7 +149,24 @@ namespace DBManager.Tests
             WithTemplateTable("Products", "CREATE TABLE Products ([ID] TEXT(10), [Name] TEXT(50), PRIMARY KEY ([ID]));"
                 + "INSERT INTO Products VALUES ('a', 'template'), ('b', 'new')", () =>
             {
-                Global.newDB.CopyTable("Products", true);
+                var templateOpen = new System.Collections.Generic.HashSet<object>();
+                SQLiteConnectionEventHandler count = (sender, e) =>
+                {
+                    if (e.EventType == SQLiteConnectionEventType.Opened && ((SQLiteConnection)sender).FileName.EndsWith("Template.adt"))
+                        templateOpen.Add(sender);
+                    else if (e.EventType == SQLiteConnectionEventType.Closed)
+                        templateOpen.Remove(sender);
+                };
+                SQLiteConnection.Changed += count;
+                try
+                {
+                    Global.newDB.CopyTable("Products", true);
+                }
+                finally
+                {
+                    SQLiteConnection.Changed -= count;
+                }
+                Assert.Empty(templateOpen);
                 Assert.Equal(new[] { "a kept", "b new" }, Read(file, "SELECT ID, Name FROM Products ORDER BY ID").Rows
                     .Cast<DataRow>().Select(r => r[0] + " " + r[1]));
             });
