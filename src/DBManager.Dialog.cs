@@ -82,10 +82,12 @@ namespace Drarivan.C
                                 string sqlServer = Global.newDB.SqlDB.DBSetting.currentDBConnection.ServerName;
                                 sqlServer = sqlServer.Replace("\\" + Global.newDB.SqlDB.InstanceName, "");
 
-                                // The name is upper-cased, so the comparison assumes MachineName
-                                // is upper case. Any difference means the program is not running
-                                // on the server, so only restore is offered.
-                                int i = String.Compare(sqlServer.ToUpper(), System.Environment.MachineName);
+                                // A local alias names this computer too, and names are compared
+                                // without regard to case. Any difference means the program is not
+                                // running on the server, so only restore is offered.
+                                if (sqlServer == "." || String.Compare(sqlServer, "localhost", true) == 0 || String.Compare(sqlServer, "(local)", true) == 0)
+                                    sqlServer = System.Environment.MachineName;
+                                int i = String.Compare(sqlServer, System.Environment.MachineName, true);
                                 if (Convert.ToBoolean(i))
                                 {
                                     MessageBox.Show("ไม่สามารถสำรองข้อมูลได้ เนื่องจากไม่ได้เปิดโปรแกรมจากเครื่อง Server", Global.Config.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);

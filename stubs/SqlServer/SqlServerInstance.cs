@@ -34,7 +34,7 @@ namespace System.Data.SqlClient
             int slash = server.IndexOf('\\');
             string machine = slash < 0 ? server : server.Substring(0, slash);
             string instance = slash < 0 ? "MSSQLSERVER" : server.Substring(slash + 1);
-            string folder = new[] { Environment.MachineName, "localhost", ".", "(local)" }.Contains(machine, StringComparer.OrdinalIgnoreCase)
+            string folder = new[] { Environment.MachineName, "localhost", "127.0.0.1", ".", "(local)" }.Contains(machine, StringComparer.OrdinalIgnoreCase)
                 ? Installed().FirstOrDefault(f => Path.GetFileName(f).Equals(instance, StringComparison.OrdinalIgnoreCase)) : null;
             if (folder == null)
                 throw new InvalidOperationException("A network-related or instance-specific error occurred while establishing a connection "

@@ -209,15 +209,20 @@ namespace DBManager.Tests
             Assert.True(Global.newDB.TestConnectDB("NewShop", Host.SqlServer));
         }
 
-        [Fact]
-        public void SqlServerBackupScreenAwayFromTheServerSaysWhyAndOnlyRestores()
+        [Theory]
+        [InlineData("127.0.0.1", false)]
+        [InlineData("localhost", true)]
+        public void SqlServerBackupScreenBacksUpOnlyOnTheServerAndRestores(string machine, bool onTheServer)
         {
             Host.Start(SQLServer);
+            Drarivan.C.FileSetting.DB setting = new Drarivan.C.FileSetting.DB(Global.Config.dbSettingFile);
+            setting.currentDBConnection.ServerName = machine + "\\ASDB2005";
+            setting.Save();
             string backup = Path.Combine(Host.Folder, "backup.bak");
             Assert.True(Global.newDB.BackupTo(backup));
             SqlServerJobTests.Sql("Shop", "DELETE FROM Versions");
             string told = null, restored = null;
-            bool offersBackup = true;
+            bool offersBackup = !onTheServer;
 
             Form screen = null;
             using (Host.Answer(DialogResult.OK, seen: box => told = TextOf(box)))
@@ -230,9 +235,8 @@ namespace DBManager.Tests
                 Click(form, "btnRestore");
             });
 
-            // This machine's name is in lower case, so the screen does not take it for the server.
-            Assert.Equal("ไม่สามารถสำรองข้อมูลได้ เนื่องจากไม่ได้เปิดโปรแกรมจากเครื่อง Server", told);
-            Assert.False(offersBackup);
+            Assert.Equal(onTheServer ? null : "ไม่สามารถสำรองข้อมูลได้ เนื่องจากไม่ได้เปิดโปรแกรมจากเครื่อง Server", told);
+            Assert.Equal(onTheServer, offersBackup);
             Assert.Equal("นำฐานข้อมูลกลับ สำเร็จ", restored);
             Assert.Equal(DialogResult.OK, result);
             Assert.True(Global.newDB.TestConnectDB());
