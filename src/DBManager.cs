@@ -1390,8 +1390,9 @@ namespace Drarivan.C
                 AddParameter(cmd,"ServerName",ServerName,Global.Config.eDBType.Backup);
             }
             DataTable dt = Execute(cmd,null,Global.Config.eDBType.Backup);
-            // Any backup newer than the cutoff means it is not yet time.
-            if(dt.Rows.Count > 0) 
+            // Any backup newer than the cutoff means it is not yet time. A list that cannot be
+            // read (null) records none.
+            if(dt != null && dt.Rows.Count > 0) 
             return false;
             return true;
         }
