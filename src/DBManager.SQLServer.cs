@@ -508,10 +508,16 @@ namespace Drarivan.C
                     // The SMO connection is closed before the restore so it does not hold the new
                     // database open.
                     con.Disconnect();
-                    if (!RestoreDB(fileBak, DatabaseName,ServerName))
+                    try
                     {
+                        if (!RestoreDB(fileBak, DatabaseName,ServerName))
+                            throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                    }
+                    catch
+                    {
+                        // RestoreDB keeps a database it did not make, so the new one is dropped here.
                         db.Drop();
-                        throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                        throw;
                     }
                     if (!TestConnect(DatabaseName, ServerName))
                         throw new Exception( "ไม่สามารถติดต่อฐานข้อมูล " + DatabaseName + " ได้");
@@ -538,6 +544,7 @@ namespace Drarivan.C
                 
 
                 Server s = new Server(ServerName);
+                bool created = false;
                 try
                 {
                     
@@ -555,6 +562,7 @@ namespace Drarivan.C
                     {
                         db = new Database(s, NewDBName);
                         db.Create();
+                        created = true;
                     }
                     Restore rest = new Restore();
                     rest.Devices.AddDevice(bakFile, DeviceType.File);
@@ -588,7 +596,9 @@ namespace Drarivan.C
                 catch (Exception x)
                 {
                     MessageBox.Show("s.Databases.Contains(NewDBName):" + NewDBName);
-                    if (s.Databases.Contains(NewDBName))
+                    // Only a database made here for the restore is dropped; one that was there
+                    // before keeps its data.
+                    if (created && s.Databases.Contains(NewDBName))
                         s.Databases[NewDBName].Drop();
                     throw x;
                 }

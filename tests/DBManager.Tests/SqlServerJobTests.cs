@@ -211,6 +211,12 @@ namespace DBManager.Tests
             Host.Start(SQLServer);
             string backup = Path.Combine(Host.Folder, "backup.bak");
             Assert.True(Global.newDB.BackupTo(backup));
+            string unreadable = Path.Combine(Host.Folder, "unreadable.bak");
+            File.WriteAllText(unreadable, "not a backup");
+            using (Host.Answer(DialogResult.OK))
+                Assert.ThrowsAny<Exception>(() => Global.newDB.RestorDB(unreadable));
+            Assert.Equal(VersionName, Read("Shop", "SELECT Version FROM Versions").Rows[0][0]);
+
             Sql("Shop", "DELETE FROM Versions");
             Assert.False(Global.newDB.TestConnectDB());
 
