@@ -1332,8 +1332,8 @@ namespace Drarivan.C
                 }
 
                 /// <summary>
-                /// Renumbers a non-identity key 1, 2, 3... in key order, then makes it non-nullable
-                /// and adds PK_&lt;table&gt;. Existing key values are therefore rewritten.
+                /// Renumbers a non-identity column that is not yet the key 1, 2, 3... in its order,
+                /// then makes it non-nullable and adds PK_&lt;table&gt;.
                 /// </summary>
                 private void UpdatePrimaryKey(Table tb, System.Data.DataTable dtPrimary)
                 {
@@ -1350,7 +1350,8 @@ namespace Drarivan.C
                                      " From " + tb.Name + ") x";
                     cmd.Connection = con;
 
-                    if (!tb.Columns[PkName].Identity)
+                    // A column that is already the key keeps its values.
+                    if (!tb.Columns[PkName].Identity && !tb.Columns[PkName].InPrimaryKey)
                     {
                         int i = cmd.ExecuteNonQuery();
                     }

@@ -164,12 +164,12 @@ namespace DBManager.Tests
         public void UpdateTableAddsRetypesAndDropsColumnsAndKeepsTheRows()
         {
             WithProducts("CREATE TABLE Products (ID int NOT NULL PRIMARY KEY, Name nvarchar(50), Price nvarchar(20), Old nvarchar(5));"
-                + "INSERT INTO Products VALUES (1, 'a', '1.5', 'x'), (2, 'b', '2', 'y')",
+                + "INSERT INTO Products VALUES (5, 'a', '1.5', 'x'), (7, 'b', '2', 'y')",
                 "CREATE TABLE Products ([ID] INTEGER, [Name] TEXT(50), [Price] CURRENCY, [Added] DATETIME, PRIMARY KEY ([ID]))", () =>
             {
                 Global.newDB.UpdateTable("Products");
                 Assert.Equal("ID int key, Name nvarchar, Price money, Added datetime", Columns("Products"));
-                Assert.Equal("1 a 1.5 , 2 b 2 ", Products());
+                Assert.Equal("5 a 1.5 , 7 b 2 ", Products());
             });
         }
 
