@@ -48,8 +48,9 @@ namespace Drarivan.C
             
             //---default value
             protected string DatabaseName = "";
-            protected string UserID = "sa";
-            protected string Password = "SaPassword";
+            // The user and password that the settings give, else the built-in sa login.
+            protected string UserID { get { return DBSetting.currentDBConnection.UserID != "" ? DBSetting.currentDBConnection.UserID : "sa"; } }
+            protected string Password { get { return DBSetting.currentDBConnection.Password != "" ? DBSetting.currentDBConnection.Password : "SaPassword"; } }
             protected string ServerName = "";
             /// <summary>
             /// The default instance name, used when the settings give none.
@@ -146,12 +147,6 @@ namespace Drarivan.C
                 if (Port != "")
                     Port = "," + Port;
                     
-                // The settings are consulted only when the user or password field is empty, and
-                // the result is cached in the field.
-                if (UserID == "")
-                    UserID = DBSetting.currentDBConnection.UserID;
-                if (Password == "")
-                    Password = DBSetting.currentDBConnection.Password;
                 return new StringBuilder("Data Source=").Append(ServerName).Append("\\").Append(InstanceName).Append(Port)
                     .Append(";Persist Security Info=True;User ID=").Append(UserID).Append(";Password=").Append(Password).ToString();
 

@@ -70,6 +70,11 @@ namespace DBManager.Tests
             Assert.True(Global.newDB.TestConnectDB(new DB.LinkDB { DBType = "SQLServer", ProductName = "Shop_45", ServerName = Host.SqlServer, DatabaseName = "Other" }));
             Assert.True(Global.newDB.TestConnectServer(Host.SqlServer));
             Assert.True(Global.newDB.SqlDB.IsConfigDB());
+
+            Global.newDB.CurrentDB.UserID = "shop";
+            Global.newDB.CurrentDB.Password = "secret";
+            Assert.True(Global.newDB.TestConnectDB());
+            Assert.Contains("User ID=shop;Password=secret", Global.newDB.GetConnection().ConnectionString);
         }
 
         [Fact]
