@@ -864,7 +864,8 @@ namespace Drarivan.C
                     ForeignKeyCollection grantFKColumn = grantTable.ForeignKeys;
                     if (grantFKColumn.Count > 0)
                     {
-                        foreach (ForeignKey c in grantFKColumn)
+                        // A dropped key leaves the collection, so the keys are taken from a copy.
+                        foreach (ForeignKey c in grantFKColumn.Cast<ForeignKey>().ToList())
                         {
                             c.IsEnabled = false;
                             c.Drop();

@@ -39,7 +39,7 @@ namespace Microsoft.SqlServer.Management.Smo
         public string Name { get; protected set; }
     }
 
-    /// <summary>Found by name case-insensitively, as SQL Server names are; enumerated as a copy, so a member may be dropped meanwhile.</summary>
+    /// <summary>Found by name case-insensitively, as SQL Server names are; as SMO's own, enumerating fails once a member is dropped meanwhile.</summary>
     public class SmoCollection<T> : IEnumerable<T> where T : NamedSmoObject
     {
         private readonly List<T> _items = new List<T>();
@@ -78,7 +78,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public IEnumerator<T> GetEnumerator()
         {
-            return _items.ToList().GetEnumerator();
+            return _items.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

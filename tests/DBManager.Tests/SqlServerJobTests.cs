@@ -187,6 +187,10 @@ namespace DBManager.Tests
             Assert.Equal("ID int, Name nvarchar", Columns("Products"));
             Assert.True(Global.newDB.DeleteTable("Products"));
             Assert.Equal("", Columns("Products"));
+
+            Sql("Shop", "CREATE TABLE PermissionCode (Code int PRIMARY KEY); CREATE TABLE GroupPermission (GroupID int, Code int REFERENCES PermissionCode (Code))");
+            Assert.True(Global.newDB.DeleteTable("PermissionCode"));
+            Assert.Equal("", Columns("PermissionCode"));
         }
 
         [Fact]
