@@ -1192,7 +1192,7 @@ namespace Drarivan.C
                             else
                                 return DataType.NVarCharMax ;
                         case 131:
-                            return DataType.Decimal(ColumnSize, NumericPrecision);                        
+                            return DataType.Decimal(NumericScale, NumericPrecision);                        
                         default:
                             return DataType.NVarChar(ColumnSize);
                     }
