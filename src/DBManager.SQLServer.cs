@@ -1346,13 +1346,18 @@ namespace Drarivan.C
                                      " From " + tb.Name + ") x";
                     cmd.Connection = con;
 
-                    // A column that is already the key keeps its values.
-                    if (!tb.Columns[PkName].Identity && !tb.Columns[PkName].InPrimaryKey)
+                    try
                     {
-                        int i = cmd.ExecuteNonQuery();
+                        // A column that is already the key keeps its values.
+                        if (!tb.Columns[PkName].Identity && !tb.Columns[PkName].InPrimaryKey)
+                        {
+                            int i = cmd.ExecuteNonQuery();
+                        }
                     }
-                               
-                    cmd.Connection.Close();
+                    finally
+                    {
+                        cmd.Connection.Close();
+                    }
                     con = null;
                     cmd = null;
                     //update Column to not nullable
