@@ -996,8 +996,8 @@ namespace Drarivan.C
                 {
                     try
                     {
-                        frmLookup frm = new frmLookup(new uSQLNewDB());
-                        frm.ShowDialog();
+                        using (frmLookup frm = new frmLookup(new uSQLNewDB()))
+                            frm.ShowDialog();
                     }
                     catch (Exception ex)
                     {
