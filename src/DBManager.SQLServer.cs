@@ -48,8 +48,9 @@ namespace Drarivan.C
             
             //---default value
             protected string DatabaseName = "";
-            protected string UserID = "sa";
-            protected string Password = "SaPassword";
+            // The user and password that the settings give, else the built-in sa login.
+            protected string UserID { get { return DBSetting.currentDBConnection.UserID != "" ? DBSetting.currentDBConnection.UserID : "sa"; } }
+            protected string Password { get { return DBSetting.currentDBConnection.Password != "" ? DBSetting.currentDBConnection.Password : "SaPassword"; } }
             protected string ServerName = "";
             /// <summary>
             /// The default instance name, used when the settings give none.
@@ -146,12 +147,6 @@ namespace Drarivan.C
                 if (Port != "")
                     Port = "," + Port;
                     
-                // The settings are consulted only when the user or password field is empty, and
-                // the result is cached in the field.
-                if (UserID == "")
-                    UserID = DBSetting.currentDBConnection.UserID;
-                if (Password == "")
-                    Password = DBSetting.currentDBConnection.Password;
                 return new StringBuilder("Data Source=").Append(ServerName).Append("\\").Append(InstanceName).Append(Port)
                     .Append(";Persist Security Info=True;User ID=").Append(UserID).Append(";Password=").Append(Password).ToString();
 
@@ -508,10 +503,16 @@ namespace Drarivan.C
                     // The SMO connection is closed before the restore so it does not hold the new
                     // database open.
                     con.Disconnect();
-                    if (!RestoreDB(fileBak, DatabaseName,ServerName))
+                    try
                     {
+                        if (!RestoreDB(fileBak, DatabaseName,ServerName))
+                            throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                    }
+                    catch
+                    {
+                        // RestoreDB keeps a database it did not make, so the new one is dropped here.
                         db.Drop();
-                        throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                        throw;
                     }
                     if (!TestConnect(DatabaseName, ServerName))
                         throw new Exception( "ไม่สามารถติดต่อฐานข้อมูล " + DatabaseName + " ได้");
@@ -538,6 +539,7 @@ namespace Drarivan.C
                 
 
                 Server s = new Server(ServerName);
+                bool created = false;
                 try
                 {
                     
@@ -555,6 +557,7 @@ namespace Drarivan.C
                     {
                         db = new Database(s, NewDBName);
                         db.Create();
+                        created = true;
                     }
                     Restore rest = new Restore();
                     rest.Devices.AddDevice(bakFile, DeviceType.File);
@@ -588,7 +591,9 @@ namespace Drarivan.C
                 catch (Exception x)
                 {
                     MessageBox.Show("s.Databases.Contains(NewDBName):" + NewDBName);
-                    if (s.Databases.Contains(NewDBName))
+                    // Only a database made here for the restore is dropped; one that was there
+                    // before keeps its data.
+                    if (created && s.Databases.Contains(NewDBName))
                         s.Databases[NewDBName].Drop();
                     throw x;
                 }
@@ -859,7 +864,8 @@ namespace Drarivan.C
                     ForeignKeyCollection grantFKColumn = grantTable.ForeignKeys;
                     if (grantFKColumn.Count > 0)
                     {
-                        foreach (ForeignKey c in grantFKColumn)
+                        // A dropped key leaves the collection, so the keys are taken from a copy.
+                        foreach (ForeignKey c in grantFKColumn.Cast<ForeignKey>().ToList())
                         {
                             c.IsEnabled = false;
                             c.Drop();
@@ -990,8 +996,8 @@ namespace Drarivan.C
                 {
                     try
                     {
-                        frmLookup frm = new frmLookup(new uSQLNewDB());
-                        frm.ShowDialog();
+                        using (frmLookup frm = new frmLookup(new uSQLNewDB()))
+                            frm.ShowDialog();
                     }
                     catch (Exception ex)
                     {
@@ -1186,7 +1192,7 @@ namespace Drarivan.C
                             else
                                 return DataType.NVarCharMax ;
                         case 131:
-                            return DataType.Decimal(ColumnSize, NumericPrecision);                        
+                            return DataType.Decimal(NumericScale, NumericPrecision);                        
                         default:
                             return DataType.NVarChar(ColumnSize);
                     }
@@ -1322,8 +1328,8 @@ namespace Drarivan.C
                 }
 
                 /// <summary>
-                /// Renumbers a non-identity key 1, 2, 3... in key order, then makes it non-nullable
-                /// and adds PK_&lt;table&gt;. Existing key values are therefore rewritten.
+                /// Renumbers a non-identity column that is not yet the key 1, 2, 3... in its order,
+                /// then makes it non-nullable and adds PK_&lt;table&gt;.
                 /// </summary>
                 private void UpdatePrimaryKey(Table tb, System.Data.DataTable dtPrimary)
                 {
@@ -1340,12 +1346,18 @@ namespace Drarivan.C
                                      " From " + tb.Name + ") x";
                     cmd.Connection = con;
 
-                    if (!tb.Columns[PkName].Identity)
+                    try
                     {
-                        int i = cmd.ExecuteNonQuery();
+                        // A column that is already the key keeps its values.
+                        if (!tb.Columns[PkName].Identity && !tb.Columns[PkName].InPrimaryKey)
+                        {
+                            int i = cmd.ExecuteNonQuery();
+                        }
                     }
-                               
-                    cmd.Connection.Close();
+                    finally
+                    {
+                        cmd.Connection.Close();
+                    }
                     con = null;
                     cmd = null;
                     //update Column to not nullable

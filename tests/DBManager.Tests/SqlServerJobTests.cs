@@ -70,6 +70,11 @@ namespace DBManager.Tests
             Assert.True(Global.newDB.TestConnectDB(new DB.LinkDB { DBType = "SQLServer", ProductName = "Shop_45", ServerName = Host.SqlServer, DatabaseName = "Other" }));
             Assert.True(Global.newDB.TestConnectServer(Host.SqlServer));
             Assert.True(Global.newDB.SqlDB.IsConfigDB());
+
+            Global.newDB.CurrentDB.UserID = "shop";
+            Global.newDB.CurrentDB.Password = "secret";
+            Assert.True(Global.newDB.TestConnectDB());
+            Assert.Contains("User ID=shop;Password=secret", Global.newDB.GetConnection().ConnectionString);
         }
 
         [Fact]
@@ -167,12 +172,12 @@ namespace DBManager.Tests
         public void UpdateTableAddsRetypesAndDropsColumnsAndKeepsTheRows()
         {
             WithProducts("CREATE TABLE Products (ID int NOT NULL PRIMARY KEY, Name nvarchar(50), Price nvarchar(20), Old nvarchar(5));"
-                + "INSERT INTO Products VALUES (1, 'a', '1.5', 'x'), (2, 'b', '2', 'y')",
+                + "INSERT INTO Products VALUES (5, 'a', '1.5', 'x'), (7, 'b', '2', 'y')",
                 "CREATE TABLE Products ([ID] INTEGER, [Name] TEXT(50), [Price] CURRENCY, [Added] DATETIME, PRIMARY KEY ([ID]))", () =>
             {
                 Global.newDB.UpdateTable("Products");
                 Assert.Equal("ID int key, Name nvarchar, Price money, Added datetime", Columns("Products"));
-                Assert.Equal("1 a 1.5 , 2 b 2 ", Products());
+                Assert.Equal("5 a 1.5 , 7 b 2 ", Products());
             });
         }
 
@@ -185,6 +190,10 @@ namespace DBManager.Tests
             Assert.Equal("ID int, Name nvarchar", Columns("Products"));
             Assert.True(Global.newDB.DeleteTable("Products"));
             Assert.Equal("", Columns("Products"));
+
+            Sql("Shop", "CREATE TABLE PermissionCode (Code int PRIMARY KEY); CREATE TABLE GroupPermission (GroupID int, Code int REFERENCES PermissionCode (Code))");
+            Assert.True(Global.newDB.DeleteTable("PermissionCode"));
+            Assert.Equal("", Columns("PermissionCode"));
         }
 
         [Fact]
@@ -214,6 +223,12 @@ namespace DBManager.Tests
             Host.Start(SQLServer);
             string backup = Path.Combine(Host.Folder, "backup.bak");
             Assert.True(Global.newDB.BackupTo(backup));
+            string unreadable = Path.Combine(Host.Folder, "unreadable.bak");
+            File.WriteAllText(unreadable, "not a backup");
+            using (Host.Answer(DialogResult.OK))
+                Assert.ThrowsAny<Exception>(() => Global.newDB.RestorDB(unreadable));
+            Assert.Equal(VersionName, Read("Shop", "SELECT Version FROM Versions").Rows[0][0]);
+
             Sql("Shop", "DELETE FROM Versions");
             Assert.False(Global.newDB.TestConnectDB());
 
