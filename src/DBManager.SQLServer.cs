@@ -963,9 +963,8 @@ namespace Drarivan.C
                         DataTable dtP = t.GetTable(TableName, Template.eTableType.Primary);
                         if (pk != "")
                         {                            
-                            // The filter is written as pk=value without quotes, so it suits
-                            // numeric keys.
-                            dv.RowFilter = String.Format(pk + "={0}", dr[pk]);
+                            // A text key is quoted in the filter; other keys are written as is.
+                            dv.RowFilter = String.Format(pk + (dr[pk] is string ? "='{0}'" : "={0}"), dr[pk].ToString().Replace("'", "''"));
                             if (dv.Count == 0)
                             {
                                 dr.SetAdded();

@@ -137,15 +137,16 @@ namespace DBManager.Tests
             Assert.True(Global.newDB.TestConnectDB());
         }
 
-        [Fact]
-        public void CopyingNewDataOnlyAddsTheMissingTextKeysAndClosesTheTemplate()
+        [Theory]
+        [InlineData(Global.Config.eDBType.SQLite)]
+        [InlineData(Global.Config.eDBType.SQLServer)]
+        public void CopyingNewDataOnlyAddsTheMissingTextKeysAndClosesTheTemplate(Global.Config.eDBType type)
         {
-            string file = Host.Start(Global.Config.eDBType.SQLite, () =>
-            {
-                string f = Host.NewSqlite();
-                SqliteJobTests.Sql(f, "CREATE TABLE Products ([ID] TEXT(10) PRIMARY KEY, [Name] TEXT(50)); INSERT INTO Products VALUES ('a', 'kept')");
-                return f;
-            });
+            string products = "CREATE TABLE Products ([ID] nvarchar(10) PRIMARY KEY, [Name] nvarchar(50)); INSERT INTO Products VALUES ('a', 'kept')";
+            if (type == Global.Config.eDBType.SQLServer)
+                SqlServerJobTests.Sql(Host.Start(type), products);
+            else
+                SqliteJobTests.Sql(Host.Start(type), products);
             WithTemplateTable("Products", "CREATE TABLE Products ([ID] TEXT(10), [Name] TEXT(50), PRIMARY KEY ([ID]));"
                 + "INSERT INTO Products VALUES ('a', 'template'), ('b', 'new')", () =>
             {
@@ -167,7 +168,7 @@ namespace DBManager.Tests
                     SQLiteConnection.Changed -= count;
                 }
                 Assert.Empty(templateOpen);
-                Assert.Equal(new[] { "a kept", "b new" }, Read(file, "SELECT ID, Name FROM Products ORDER BY ID").Rows
+                Assert.Equal(new[] { "a kept", "b new" }, SqliteJobTests.Query("SELECT ID, Name FROM Products ORDER BY ID").Rows
                     .Cast<DataRow>().Select(r => r[0] + " " + r[1]));
             });
         }
