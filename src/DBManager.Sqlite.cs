@@ -483,7 +483,8 @@ namespace Drarivan.C
             }
             
             /// <summary>
-            /// DROP TABLE is wrapped in its own transaction within one command text.
+            /// DROP TABLE is wrapped in its own transaction within one command text. It gives false
+            /// when the statement fails.
             /// </summary>
             internal bool DeleteTable(string TableName)
             {
@@ -491,8 +492,7 @@ namespace Drarivan.C
                              "Drop Table " + TableName + " ;" +
                              "Commit;";
                 
-                ExecuteNonQuery(cmd.ToString());
-                return true;
+                return ExecuteNonQuery(cmd.ToString()) != -1;
             }
 
             private void DropConstaint(string TableName)
@@ -780,11 +780,11 @@ namespace Drarivan.C
 
             /// <summary>
             /// Runs a statement through ConfigConnection, so it joins any active transaction.
-            /// Errors are logged and it returns 0.
+            /// Errors are logged and it returns -1.
             /// </summary>
             private int ExecuteNonQuery(string qry)
             {
-                int ret = 0;
+                int ret = -1;
                 SQLiteCommand cmd = new SQLiteCommand();
                 Global.newDB.ConfigConnection(cmd);
                 cmd.CommandText = qry;
@@ -795,6 +795,10 @@ namespace Drarivan.C
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    // A text that began its own transaction and failed before its Commit would leave
+                    // the shared connection inside it.
+                    if (cmd.Transaction == null && cmd.Connection.State == ConnectionState.Open && !cmd.Connection.AutoCommit)
+                        new SQLiteCommand("ROLLBACK", cmd.Connection).ExecuteNonQuery();
                 }
                 finally
                 {
