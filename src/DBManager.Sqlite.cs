@@ -554,8 +554,8 @@ namespace Drarivan.C
 
             /// <summary>
             /// Changes a column's type by renaming it to tmp&lt;name&gt;, adding the new column,
-            /// copying the data and dropping tmp&lt;name&gt;, all in one transaction. A result of 0
-            /// counts as failure.
+            /// copying the data and dropping tmp&lt;name&gt;, all in one transaction. A result of -1
+            /// (an error) counts as failure.
             /// </summary>
             private bool AlterColumn(string TableName, string ColumnName,string cTemplateType)
             {
@@ -566,7 +566,7 @@ namespace Drarivan.C
                        "ALTER table " + TableName + " Drop Column tmp" + ColumnName + ";" +
                        "Commit;";
                int colCount = ExecuteNonQuery(qry);
-               if (colCount == 0)
+               if (colCount == -1)
                    return false;
                return true;
             }
