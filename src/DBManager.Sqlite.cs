@@ -389,9 +389,11 @@ namespace Drarivan.C
 
             private void AddPrimaryColumn(string TableName, string PKName)
             {
-                ExecuteNonQuery(new StringBuilder("Alter Table " )
+                // SQLite cannot add a primary key to a table: the key is the unique index PK_<table>.
+                ExecuteNonQuery(new StringBuilder("Create Unique Index PK_" )
+                    .Append(TableName).Append(" On ")
                     .Append(TableName)
-                    .Append(" ADD PRIMARY KEY (")
+                    .Append(" (")
                     .Append(PKName)
                     .Append(")").ToString());
 
