@@ -450,14 +450,14 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Proceeds only when NewColumnName already exists in the live table, then adds, copies
-            /// and drops.
+            /// Proceeds only when OldColumnName exists in the live table, then adds, copies and
+            /// drops.
             /// </summary>
             internal void RenameColumn(string TableName, string OldColumnName, string NewColumnName)
             {
-                //---Check NewColumnName
+                //---Check OldColumnName
                 DataTable dt = GetColumnSchema(TableName, "");
-                DataRow[] drs = dt.Select("Column_Name='" + NewColumnName + "'");
+                DataRow[] drs = dt.Select("Column_Name='" + OldColumnName + "'");
                 if (drs.Length == 0)
                     return;
                 if (NewColumnName == OldColumnName)
