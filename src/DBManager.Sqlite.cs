@@ -482,6 +482,7 @@ namespace Drarivan.C
             {              
                 string cmd = "Drop VIEW " + ViewName;
                 ExecuteNonQuery(cmd.ToString());
+                ExecuteNonQuery("Create VIEW " + ViewName + " AS " + qry);
             }
             
             /// <summary>
