@@ -654,8 +654,9 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Overwrites live rows with template values, matched by the first primary key column,
-            /// using the configured backend's command and adapter.
+            /// Overwrites live rows with template values, matched by the first primary key column.
+            /// The template (an Access file) is read through its own connection, the live rows are
+            /// written with the configured backend's command and adapter.
             /// </summary>
             internal void UpdateDefaultData(string TableName, DbCommand cmd = null, string SelectSource = "")
             {
@@ -667,17 +668,15 @@ namespace Drarivan.C
                         cmd.Connection.Open();
                 }
                 if (SelectSource == "")
-                {
-                    Template t = new Template();
-                    SelectSource = " SELECT * FROM   [;DATABASE=" + System.Windows.Forms.Application.StartupPath + t.FilePath + ";PWD=" + Global.Config.ApplicationCode + "]." + TableName;
-                    t = null;
-                }
-                DbDataAdapter da = Global.newDB.GetDataAdaptor();
-                cmd.CommandText = SelectSource;
-                da.SelectCommand = cmd;
+                    SelectSource = "SELECT * FROM [" + TableName + "]";
+                DbDataAdapter da = Global.newDB.GetDataAdaptor(Global.Config.eDBType.Template);
+                da.SelectCommand = Global.newDB.GetCommand(Global.Config.eDBType.Template);
+                da.SelectCommand.Connection = Global.newDB.GetConnection(Global.Config.eDBType.Template);
+                da.SelectCommand.CommandText = SelectSource;
                 da.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                 DataTable dt = new DataTable();
                 da.Fill(dt);
+                da = Global.newDB.GetDataAdaptor();
 
 
                 foreach (DataRow dr in dt.Rows)
@@ -734,19 +733,22 @@ namespace Drarivan.C
                 cmd.Transaction = cmd.Connection.BeginTransaction();
                 cmd.CommandText = "Delete From " + TableName;
                 Template t = new Template();
-                String SelectSource = " SELECT * FROM   [;DATABASE=" + System.Windows.Forms.Application.StartupPath + t.FilePath + ";PWD=" + Global.Config.ApplicationCode + "]." + TableName;
                 try
                 {
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = "INSERT INTO " + TableName + SelectSource;
-                    cmd.ExecuteNonQuery();
+                    // The template's rows, read through its own connection, are saved as new rows.
+                    DataTable dt = t.GetTable(TableName, Template.eTableType.Data);
+                    foreach (DataRow dr in dt.Rows)
+                        dr.SetAdded();
+                    if (!((DataObject.Base)GetDataObject(TableName)).Save(dt, cmd.Transaction))
+                        throw new Exception("Cannot save table " + TableName);
                     cmd.Transaction.Commit();
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
                     cmd.Transaction.Rollback();
-                    UpdateDefaultData(TableName, cmd, SelectSource);
+                    UpdateDefaultData(TableName);
                 }
             }
 
