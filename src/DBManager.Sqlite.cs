@@ -693,7 +693,7 @@ namespace Drarivan.C
                 {
                     if (C.ColumnName != PK.ColumnName)
                     {
-                        cmd.CommandText = cmd.CommandText + delimiter + "[" + C.ColumnName + "]=[@" + C.ColumnName + "]";
+                        cmd.CommandText = cmd.CommandText + delimiter + "[" + C.ColumnName + "]=@" + C.ColumnName;
                         delimiter = ",";
                         cmd.Parameters.Add(new SQLiteParameter("@" + C.ColumnName, GetDBType(C),
                                            C.MaxLength, ParameterDirection.Input, true, Convert.ToByte(0), Convert.ToByte(0),
