@@ -715,6 +715,7 @@ namespace Drarivan.C
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
                 cmd.Connection.Close();
                 cmd = null;
