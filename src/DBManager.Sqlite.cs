@@ -882,9 +882,10 @@ namespace Drarivan.C
                         if (System.IO.File.Exists(dlg.FileName))
                         {
                             if (MessageBox.Show("ไฟล์ " + dlg.FileName + " มีอยู่แล้ว ต้องการบันทึกซ้ำ ?", Global.Config.MessageBoxTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question)
-                                == DialogResult.Yes)
-                                if (!CreateNewDB(File, Path, IsCurrentDB))
-                                    throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                                != DialogResult.Yes)
+                                return false;
+                            else if (!CreateNewDB(File, Path, IsCurrentDB))
+                                throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
                         }
                         else if (!CreateNewDB(File, Path, IsCurrentDB))
                             throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
