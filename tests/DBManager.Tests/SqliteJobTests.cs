@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -196,6 +197,66 @@ namespace DBManager.Tests
                 Assert.True(new DBM.Sqlite.dialog().CreateNewDB("new.db", Host.Folder));
             Assert.Equal("new.db", Host.Saved().DatabaseName);
             Assert.True(Global.newDB.TestConnectDB());
+        }
+
+        [Fact]
+        public void DeclinedOverwriteOfANewDatabaseMakesNothing()
+        {
+            Host.Start(Global.Config.eDBType.SQLite);
+            string existing = Host.NewSqlite("New.db");
+            bool told = false, made;
+            using (Host.Answer(DialogResult.OK, existing))
+            using (Host.Answer(DialogResult.No))
+            using (Host.Answer(DialogResult.OK, seen: box => told = true))
+                made = Global.newDB.Dialog.NewDB();
+            Assert.False(made);
+            Assert.False(told);
+        }
+
+        [Fact]
+        public void SchemaChangesTakeEffectOrReportFailure()
+        {
+            string file = Host.Start(Global.Config.eDBType.SQLite);
+            Sql(file, "CREATE TABLE Products (ID TEXT, Name TEXT); ALTER TABLE Versions RENAME COLUMN UpdateDate TO Stamp;"
+                + "CREATE VIEW Names AS SELECT Version FROM Versions");
+            TemplateJobTests.WithTemplateTable("Products", "CREATE TABLE Products ([ID] INTEGER, [Name] TEXT(50), PRIMARY KEY ([ID]))", () =>
+            {
+                Global.newDB.UpdateTable("Products");
+                Assert.Equal("INTEGER", TemplateJobTests.Read(file, "SELECT type FROM pragma_table_info('Products') WHERE name='ID'").Rows[0][0]);
+
+                Assert.False(Global.newDB.DeleteTable("NoSuchTable"));
+                Assert.True(Global.newDB.DeleteTable("Products"));
+                Assert.Empty(TemplateJobTests.Read(file, "PRAGMA table_info(Products)").Rows);
+                Global.newDB.CopyTable("Products");
+                Assert.Throws<SQLiteException>(() => Sql(file, "INSERT INTO Products (ID) VALUES (2), (2)"));
+            });
+            DBM.Sqlite sqlite = new DBM.Sqlite();
+            sqlite.RenameColumn("Versions", "Stamp", "UpdateDate");
+            Assert.Equal("2026-08-01 00:00:00", TemplateJobTests.Read(file, "SELECT UpdateDate FROM Versions").Rows[0][0]);
+            sqlite.UpdateView("Names", "SELECT UpdateDate FROM Versions");
+            Assert.Equal("UpdateDate", TemplateJobTests.Read(file, "SELECT * FROM Names").Columns[0].ColumnName);
+        }
+
+        [Fact]
+        public void DefaultDataComesFromTheTemplate()
+        {
+            string file = Host.Start(Global.Config.eDBType.SQLite);
+            string old = "UPDATE Versions SET UpdateDate='2020-01-01 00:00:00'";
+            Sql(file, old);
+            new DBM.Sqlite().UpdateDefaultData("Versions");
+            Assert.Equal(TemplateJobTests.TemplateDate, Query("SELECT UpdateDate FROM Versions").Rows[0][0]);
+
+            Sql(file, old + "; INSERT INTO Versions VALUES ('old', NULL)");
+            new DBM.Sqlite().AddDefaultData("Versions");
+            Assert.Equal(TemplateJobTests.TemplateDate, Query("SELECT UpdateDate FROM Versions").Rows.Cast<DataRow>().Single()[0]);
+
+            // A row that refers to the version keeps it from being deleted: its data is updated instead.
+            Sql(file, old + "; CREATE TABLE Child (Version TEXT REFERENCES Versions (Version)); INSERT INTO Child SELECT Version FROM Versions");
+            new DBM.Sqlite().AddDefaultData("Versions");
+            Assert.Equal(TemplateJobTests.TemplateDate, Query("SELECT UpdateDate FROM Versions").Rows[0][0]);
+
+            Sql(file, "ALTER TABLE Versions DROP COLUMN UpdateDate");
+            Assert.Throws<SQLiteException>(() => new DBM.Sqlite().UpdateDefaultData("Versions"));
         }
 
         [Fact]
