@@ -389,9 +389,11 @@ namespace Drarivan.C
 
             private void AddPrimaryColumn(string TableName, string PKName)
             {
-                ExecuteNonQuery(new StringBuilder("Alter Table " )
+                // SQLite cannot add a primary key to a table: the key is the unique index PK_<table>.
+                ExecuteNonQuery(new StringBuilder("Create Unique Index PK_" )
+                    .Append(TableName).Append(" On ")
                     .Append(TableName)
-                    .Append(" ADD PRIMARY KEY (")
+                    .Append(" (")
                     .Append(PKName)
                     .Append(")").ToString());
 
@@ -448,14 +450,14 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Proceeds only when NewColumnName already exists in the live table, then adds, copies
-            /// and drops.
+            /// Proceeds only when OldColumnName exists in the live table, then adds, copies and
+            /// drops.
             /// </summary>
             internal void RenameColumn(string TableName, string OldColumnName, string NewColumnName)
             {
-                //---Check NewColumnName
+                //---Check OldColumnName
                 DataTable dt = GetColumnSchema(TableName, "");
-                DataRow[] drs = dt.Select("Column_Name='" + NewColumnName + "'");
+                DataRow[] drs = dt.Select("Column_Name='" + OldColumnName + "'");
                 if (drs.Length == 0)
                     return;
                 if (NewColumnName == OldColumnName)
@@ -480,10 +482,12 @@ namespace Drarivan.C
             {              
                 string cmd = "Drop VIEW " + ViewName;
                 ExecuteNonQuery(cmd.ToString());
+                ExecuteNonQuery("Create VIEW " + ViewName + " AS " + qry);
             }
             
             /// <summary>
-            /// DROP TABLE is wrapped in its own transaction within one command text.
+            /// DROP TABLE is wrapped in its own transaction within one command text. It gives false
+            /// when the statement fails.
             /// </summary>
             internal bool DeleteTable(string TableName)
             {
@@ -491,8 +495,7 @@ namespace Drarivan.C
                              "Drop Table " + TableName + " ;" +
                              "Commit;";
                 
-                ExecuteNonQuery(cmd.ToString());
-                return true;
+                return ExecuteNonQuery(cmd.ToString()) != -1;
             }
 
             private void DropConstaint(string TableName)
@@ -554,8 +557,8 @@ namespace Drarivan.C
 
             /// <summary>
             /// Changes a column's type by renaming it to tmp&lt;name&gt;, adding the new column,
-            /// copying the data and dropping tmp&lt;name&gt;, all in one transaction. A result of 0
-            /// counts as failure.
+            /// copying the data and dropping tmp&lt;name&gt;, all in one transaction. A result of -1
+            /// (an error) counts as failure.
             /// </summary>
             private bool AlterColumn(string TableName, string ColumnName,string cTemplateType)
             {
@@ -566,7 +569,7 @@ namespace Drarivan.C
                        "ALTER table " + TableName + " Drop Column tmp" + ColumnName + ";" +
                        "Commit;";
                int colCount = ExecuteNonQuery(qry);
-               if (colCount == 0)
+               if (colCount == -1)
                    return false;
                return true;
             }
@@ -651,8 +654,9 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Overwrites live rows with template values, matched by the first primary key column,
-            /// using the configured backend's command and adapter.
+            /// Overwrites live rows with template values, matched by the first primary key column.
+            /// The template (an Access file) is read through its own connection, the live rows are
+            /// written with the configured backend's command and adapter.
             /// </summary>
             internal void UpdateDefaultData(string TableName, DbCommand cmd = null, string SelectSource = "")
             {
@@ -664,17 +668,15 @@ namespace Drarivan.C
                         cmd.Connection.Open();
                 }
                 if (SelectSource == "")
-                {
-                    Template t = new Template();
-                    SelectSource = " SELECT * FROM   [;DATABASE=" + System.Windows.Forms.Application.StartupPath + t.FilePath + ";PWD=" + Global.Config.ApplicationCode + "]." + TableName;
-                    t = null;
-                }
-                DbDataAdapter da = Global.newDB.GetDataAdaptor();
-                cmd.CommandText = SelectSource;
-                da.SelectCommand = cmd;
+                    SelectSource = "SELECT * FROM [" + TableName + "]";
+                DbDataAdapter da = Global.newDB.GetDataAdaptor(Global.Config.eDBType.Template);
+                da.SelectCommand = Global.newDB.GetCommand(Global.Config.eDBType.Template);
+                da.SelectCommand.Connection = Global.newDB.GetConnection(Global.Config.eDBType.Template);
+                da.SelectCommand.CommandText = SelectSource;
                 da.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                 DataTable dt = new DataTable();
                 da.Fill(dt);
+                da = Global.newDB.GetDataAdaptor();
 
 
                 foreach (DataRow dr in dt.Rows)
@@ -691,7 +693,7 @@ namespace Drarivan.C
                 {
                     if (C.ColumnName != PK.ColumnName)
                     {
-                        cmd.CommandText = cmd.CommandText + delimiter + "[" + C.ColumnName + "]=[@" + C.ColumnName + "]";
+                        cmd.CommandText = cmd.CommandText + delimiter + "[" + C.ColumnName + "]=@" + C.ColumnName;
                         delimiter = ",";
                         cmd.Parameters.Add(new SQLiteParameter("@" + C.ColumnName, GetDBType(C),
                                            C.MaxLength, ParameterDirection.Input, true, Convert.ToByte(0), Convert.ToByte(0),
@@ -713,6 +715,7 @@ namespace Drarivan.C
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
                 cmd.Connection.Close();
                 cmd = null;
@@ -731,19 +734,22 @@ namespace Drarivan.C
                 cmd.Transaction = cmd.Connection.BeginTransaction();
                 cmd.CommandText = "Delete From " + TableName;
                 Template t = new Template();
-                String SelectSource = " SELECT * FROM   [;DATABASE=" + System.Windows.Forms.Application.StartupPath + t.FilePath + ";PWD=" + Global.Config.ApplicationCode + "]." + TableName;
                 try
                 {
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = "INSERT INTO " + TableName + SelectSource;
-                    cmd.ExecuteNonQuery();
+                    // The template's rows, read through its own connection, are saved as new rows.
+                    DataTable dt = t.GetTable(TableName, Template.eTableType.Data);
+                    foreach (DataRow dr in dt.Rows)
+                        dr.SetAdded();
+                    if (!((DataObject.Base)GetDataObject(TableName)).Save(dt, cmd.Transaction))
+                        throw new Exception("Cannot save table " + TableName);
                     cmd.Transaction.Commit();
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
                     cmd.Transaction.Rollback();
-                    UpdateDefaultData(TableName, cmd, SelectSource);
+                    UpdateDefaultData(TableName);
                 }
             }
 
@@ -780,11 +786,11 @@ namespace Drarivan.C
 
             /// <summary>
             /// Runs a statement through ConfigConnection, so it joins any active transaction.
-            /// Errors are logged and it returns 0.
+            /// Errors are logged and it returns -1.
             /// </summary>
             private int ExecuteNonQuery(string qry)
             {
-                int ret = 0;
+                int ret = -1;
                 SQLiteCommand cmd = new SQLiteCommand();
                 Global.newDB.ConfigConnection(cmd);
                 cmd.CommandText = qry;
@@ -795,6 +801,10 @@ namespace Drarivan.C
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    // A text that began its own transaction and failed before its Commit would leave
+                    // the shared connection inside it.
+                    if (cmd.Transaction == null && cmd.Connection.State == ConnectionState.Open && !cmd.Connection.AutoCommit)
+                        new SQLiteCommand("ROLLBACK", cmd.Connection).ExecuteNonQuery();
                 }
                 finally
                 {
@@ -872,9 +882,10 @@ namespace Drarivan.C
                         if (System.IO.File.Exists(dlg.FileName))
                         {
                             if (MessageBox.Show("ไฟล์ " + dlg.FileName + " มีอยู่แล้ว ต้องการบันทึกซ้ำ ?", Global.Config.MessageBoxTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question)
-                                == DialogResult.Yes)
-                                if (!CreateNewDB(File, Path, IsCurrentDB))
-                                    throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                                != DialogResult.Yes)
+                                return false;
+                            else if (!CreateNewDB(File, Path, IsCurrentDB))
+                                throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
                         }
                         else if (!CreateNewDB(File, Path, IsCurrentDB))
                             throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
