@@ -498,6 +498,9 @@ namespace Drarivan.C
                 //---Update Data from Old Column
                 qry = "Update " + TableName + " Set " + NewColumnName + "=" + OldColumnName;
                 res = ExecuteNonQuery(qry);
+                // The old column stays when its data could not be copied.
+                if (res < 0)
+                    return;
                 // Delete Old Column
                 qry = "Alter Table " + TableName + " Drop Column " + OldColumnName;
                 res = ExecuteNonQuery(qry);
@@ -804,7 +807,7 @@ namespace Drarivan.C
 
             /// <summary>
             /// Runs DDL or DML on the shared connection, inside the active transaction if there is
-            /// one. Errors are logged and the method returns 0.
+            /// one. Errors are logged and the method returns -1.
             /// </summary>
             private int ExecuteNonQuery(string qry)
             {
@@ -819,6 +822,7 @@ namespace Drarivan.C
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    ret = -1;
                 }
                 finally
                 {

@@ -119,6 +119,19 @@ namespace DBManager.Tests
         }
 
         [Fact]
+        public void ARenameWhoseDataCannotBeCopiedKeepsTheOldColumn()
+        {
+            // The UPDATE names the new column unbracketed, which a reserved word like Order fails.
+            TemplateJobTests.WithTemplateTable("Items", "CREATE TABLE Items ([ID] INTEGER PRIMARY KEY, [Order] INTEGER)", () =>
+            {
+                string file = Host.Start(Access);
+                Sql(file, "DROP TABLE Items; CREATE TABLE Items ([ID] INTEGER PRIMARY KEY, [Sort] INTEGER); INSERT INTO Items VALUES (1, 5)");
+                Global.newDB.RenameColumn("Items", "Sort", "Order");
+                Assert.Equal(5L, TemplateJobTests.Read(file, "SELECT Sort FROM Items").Rows[0][0]);
+            });
+        }
+
+        [Fact]
         public void UpdateViewDropsTheView()
         {
             string file = Host.Start(Access);
