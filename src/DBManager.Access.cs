@@ -637,8 +637,8 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Overwrites live rows with template values, matched by the first primary key column.
-            /// Rows missing in the live table are not inserted.
+            /// Overwrites live rows with template values, matched by all primary key columns. Rows
+            /// missing in the live table are not inserted, and a table without a key is left as is.
             /// </summary>
             internal void UpdateDefaultData(string TableName, OleDbCommand cmd = null, string SelectSource = "")
             {
@@ -665,20 +665,17 @@ namespace Drarivan.C
                 da.Fill(dt);
 
 
-                // Marking every row Modified makes the adapter send an UPDATE for each one.
-                foreach (DataRow dr in dt.Rows)
-                    dr.SetModified();
-                DataColumn PK = new DataColumn();
+                // Marking every row Modified makes the adapter send an UPDATE for each one. Without
+                // a key no live row can be matched, so none is marked.
                 if (dt.PrimaryKey.Length != 0)
-                    PK = dt.PrimaryKey[0];
-                else
-                    PK.ColumnName = "NotPrimaryKey";
+                    foreach (DataRow dr in dt.Rows)
+                        dr.SetModified();
 
                 cmd.CommandText = "Update " + TableName + " Set ";
                 string delimiter = " ";
                 foreach (DataColumn C in dt.Columns)
                 {
-                    if (C.ColumnName != PK.ColumnName)
+                    if (Array.IndexOf(dt.PrimaryKey, C) < 0)
                     {
                         cmd.CommandText = cmd.CommandText + delimiter + "[" + C.ColumnName + "]=[@" + C.ColumnName + "]";
                         delimiter = ",";
@@ -689,9 +686,11 @@ namespace Drarivan.C
                                            C.ColumnName, DataRowVersion.Current, null));
                     }
                 }
-                if (dt.PrimaryKey.Length != 0)
+                delimiter = " Where ";
+                foreach (DataColumn PK in dt.PrimaryKey)
                 {
-                    cmd.CommandText = cmd.CommandText + " Where " + PK.ColumnName + "=@" + PK.ColumnName;
+                    cmd.CommandText = cmd.CommandText + delimiter + PK.ColumnName + "=@" + PK.ColumnName;
+                    delimiter = " And ";
                     cmd.Parameters.Add(new OleDbParameter("@" + PK.ColumnName, GetDBType(PK),
                                        PK.MaxLength, ParameterDirection.Input, true, Convert.ToByte(0), Convert.ToByte(0),
                                        PK.ColumnName, DataRowVersion.Current, null));

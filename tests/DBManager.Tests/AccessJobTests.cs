@@ -153,6 +153,22 @@ namespace DBManager.Tests
             Assert.Equal(VersionName + " 2026-08-01", Versions());
         }
 
+        [Theory]
+        [InlineData("", "UPDATE Settings SET V=0 WHERE N='a'", "g a 0; g b 2")]
+        [InlineData(", PRIMARY KEY ([G], [N])", "UPDATE Settings SET V=0", "g a 1; g b 2")]
+        public void DefaultDataGoesOnlyToTheRowOfItsKey(string key, string change, string expected)
+        {
+            TemplateJobTests.WithTemplateTable("Settings", "CREATE TABLE Settings ([G] TEXT(10), [N] TEXT(10), [V] INTEGER" + key + ");"
+                + "INSERT INTO Settings VALUES ('g', 'a', 1), ('g', 'b', 2)", () =>
+            {
+                string file = Host.Start(Access);
+                Sql(file, change);
+                Global.newDB.UpdateDefaultData("Settings");
+                Assert.Equal(expected, string.Join("; ", TemplateJobTests.Read(file, "SELECT * FROM Settings ORDER BY N").Rows.Cast<DataRow>()
+                    .Select(r => string.Join(" ", r.ItemArray))));
+            });
+        }
+
         [Fact]
         public void BacksUpAndRestoresTheBackup()
         {
