@@ -696,6 +696,8 @@ namespace Drarivan.C
                                        PK.ColumnName, DataRowVersion.Current, null));
                 }
                 da.UpdateCommand = cmd;
+                // A template row missing in the live table updates nothing; the rows after it still go.
+                da.ContinueUpdateOnError = true;
                 try
                 {
                     int res = da.Update(dt);

@@ -156,6 +156,7 @@ namespace DBManager.Tests
         [Theory]
         [InlineData("", "UPDATE Settings SET V=0 WHERE N='a'", "g a 0; g b 2")]
         [InlineData(", PRIMARY KEY ([G], [N])", "UPDATE Settings SET V=0", "g a 1; g b 2")]
+        [InlineData(", PRIMARY KEY ([N])", "DELETE FROM Settings WHERE N='a'; UPDATE Settings SET V=0", "g b 2")]
         public void DefaultDataGoesOnlyToTheRowOfItsKey(string key, string change, string expected)
         {
             TemplateJobTests.WithTemplateTable("Settings", "CREATE TABLE Settings ([G] TEXT(10), [N] TEXT(10), [V] INTEGER" + key + ");"
