@@ -563,11 +563,8 @@ namespace Drarivan.C
                 StringBuilder createQry = new StringBuilder(qry);
                 string createDelimiter = " Add ";
 
-                StringBuilder alterQry = new StringBuilder(qry);
-                string alterDelemiter = " Alter ";
-
-                // All missing columns go into one ALTER TABLE ... ADD, and all changed columns
-                // into one ALTER, so each is a single statement.
+                // All missing columns go into one ALTER TABLE ... ADD. Each changed column gets an
+                // ALTER of its own, because Jet alters one column a statement.
                 foreach (DataRow dr in dtTemplate.Rows)
                 {
                     DataRow[] drs = dtSource.Select("Column_Name='" + (string)dr["Column_Name"] + "'");
@@ -581,17 +578,12 @@ namespace Drarivan.C
                     {
                         //---Alter 
                         if (GetStringDataType(drs[0]) != GetStringDataType(dr))
-                        {
-                            alterQry.Append(alterDelemiter).Append(dr["Column_Name"]).Append(" ").Append(GetStringDataType(dr));
-                            alterDelemiter = ",";
-                        }
+                            ExecuteNonQuery(new StringBuilder(qry).Append(" Alter ").Append(dr["Column_Name"]).Append(" ").Append(GetStringDataType(dr)).ToString());
 
                     }
                 }
                 if (createDelimiter == ",")
                     ExecuteNonQuery(createQry.ToString());
-                if (alterDelemiter == ",")
-                    ExecuteNonQuery(alterQry.ToString());
                 
 
                 //------- PK

@@ -58,6 +58,9 @@ namespace System.Data.OleDb
                 ExecuteAtomic(connection, transaction, string.Join(";\n", Split(rest).Select(d => AddColumnSql(table, d))));
                 return "";
             }
+            // Jet's ALTER COLUMN names one column a statement.
+            if (verb == "ALTER" && Split(rest).Count > 1)
+                throw new InvalidOperationException("Syntax error in ALTER TABLE statement.");
             TableShape shape = ReadShape(connection, transaction, table);
             if (verb == "ALTER")
                 foreach (string definition in Split(rest))

@@ -99,10 +99,12 @@ namespace DBManager.Tests
             Assert.Equal(VersionName + " 2026-08-01", Versions());
         }
 
-        [Fact]
-        public void UpdateTableAddsAColumnAndChangesAType()
+        [Theory]
+        [InlineData("")]
+        [InlineData(", [UpdateDate] TEXT(20)")]
+        public void UpdateTableAddsAColumnAndChangesTypes(string updateDate)
         {
-            string file = StartWithVersions("CREATE TABLE Versions ([Version] TEXT(50) PRIMARY KEY); INSERT INTO Versions VALUES ('" + VersionName + "')");
+            string file = StartWithVersions("CREATE TABLE Versions ([Version] TEXT(50) PRIMARY KEY" + updateDate + "); INSERT INTO Versions ([Version]) VALUES ('" + VersionName + "')");
             Global.newDB.UpdateTable("Versions");
             Assert.Equal("Version Text(255) key, UpdateDate Date", Columns(file, "Versions"));
             Assert.Equal(VersionName, Query("SELECT Version FROM Versions").Rows.Cast<DataRow>().Single()[0]);
