@@ -907,8 +907,9 @@ namespace Drarivan.C
                                 break;
                         }
                         break;
+                    // Jet reports a Memo as 130 with length 0.
                     case 130:
-                        ret = "Text(" + length.ToString() + ")";
+                        ret = length == 0 ? "Memo" : "Text(" + length.ToString() + ")";
                         break;
                     case 131:
                         ret = "Currency";

@@ -69,8 +69,8 @@ namespace System.Data.OleDb
 
         /// <summary>
         /// The OLE DB DATA_TYPE, CHARACTER_MAXIMUM_LENGTH and NUMERIC_PRECISION of a declared
-        /// column type. Memo (and TEXT without a length) is reported as 72 with length -1, a
-        /// code that DBManager.Access.GetStringDataType reads as Memo.
+        /// column type. Memo (and TEXT without a length) is reported as Jet reports a Memo: 130
+        /// (a string) with length 0.
         /// </summary>
         private static (int, object, object) DescribeType(string declared)
         {
@@ -87,7 +87,7 @@ namespace System.Data.OleDb
                 case "YESNO": case "BIT": case "BOOLEAN": return (11, none, none);
                 case "BYTE": case "TINYINT": return (17, none, 3);
                 case "LONGBINARY": case "BLOB": return (128, 0L, none);
-                default: return type.Groups[3].Success ? (130, long.Parse(type.Groups[3].Value), none) : (72, -1L, none);
+                default: return type.Groups[3].Success ? (130, long.Parse(type.Groups[3].Value), none) : (130, 0L, none);
             }
         }
 

@@ -99,6 +99,18 @@ namespace DBManager.Tests
             Assert.Equal(VersionName + " 2026-08-01", Versions());
         }
 
+        [Fact]
+        public void UpdateTableAddsATemplateMemoColumnAsMemo()
+        {
+            TemplateJobTests.WithTemplateTable("Notes", "CREATE TABLE Notes ([ID] INTEGER PRIMARY KEY, [Body] MEMO)", () =>
+            {
+                string file = Host.Start(Access);
+                Sql(file, "DROP TABLE Notes; CREATE TABLE Notes ([ID] INTEGER PRIMARY KEY)");
+                Global.newDB.UpdateTable("Notes");
+                Assert.Equal("ID INTEGER key, Body Memo", Columns(file, "Notes"));
+            });
+        }
+
         [Theory]
         [InlineData("")]
         [InlineData(", [UpdateDate] TEXT(20)")]
