@@ -141,15 +141,15 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Returns the shared connection. A non-empty connection string always replaces it with
-            /// a new unopened connection, which drops the reference to the old one.
+            /// Returns the shared connection. A non-empty connection string gives a new unopened
+            /// connection of the caller's own and leaves the shared one and its transaction as they are.
             /// </summary>
             internal OleDbConnection GetConnection(string ConnectionString = "")
             {
                 if (ConnectionString == "")
                     ConnectionString = this.ConnectionString();
                 else
-                    _con = null;
+                    return new OleDbConnection(ConnectionString);
                 if (_con == null)
                     _con = new OleDbConnection(ConnectionString);
                 else if (_con.State == ConnectionState.Closed)

@@ -88,6 +88,18 @@ namespace DBManager.Tests
         }
 
         [Fact]
+        public void ALinkDatabaseTestInATransactionLeavesNoConnectionOpen()
+        {
+            Host.Start(Access);
+            Host.NewAccess("link.mdb");
+            IDbConnection shared = Global.newDB.BeginTransaction().Connection;
+            Assert.True(Global.newDB.TestConnectDB("Shop_45", new Drarivan.C.FileSetting.DB.LinkDB
+                { DBType = "Access", ProductName = "Shop_45", CreateFilePath = Host.Folder, DatabaseName = "link.mdb" }));
+            Global.newDB.CommitTransaction();
+            Assert.Equal(ConnectionState.Closed, shared.State);
+        }
+
+        [Fact]
         public void ADeletedTableIsCopiedBackWithItsKey()
         {
             string file = Host.Start(Access);
