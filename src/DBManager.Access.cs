@@ -1050,13 +1050,14 @@ namespace Drarivan.C
                     try
                     {
                         // An existing file is overwritten only after confirmation. Answering No
-                        // still ends with the success message.
+                        // creates nothing.
                         if (System.IO.File.Exists(dlg.FileName))
                         {
                             if (MessageBox.Show("ไฟล์ " + dlg.FileName + " มีอยู่แล้ว ต้องการบันทึกซ้ำ ?", Global.Config.MessageBoxTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question)
-                                == DialogResult.Yes)
-                                if (!CreateNewDB(File, Path, IsCurrentDB))
-                                    throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                                != DialogResult.Yes)
+                                return false;
+                            if (!CreateNewDB(File, Path, IsCurrentDB))
+                                throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
                         }
                         else if (!CreateNewDB(File, Path, IsCurrentDB))
                             throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
