@@ -591,8 +591,8 @@ namespace Drarivan.C
                 dtSource = GetPK_Schema(TableName);
                 foreach (DataRow dr in dtTemplate.Rows)
                 {
-                    // Existing rows are numbered 1, 2, 3... before the key is added, so the new
-                    // key column has unique non-null values.
+                    // Existing rows without a value are numbered 1, 2, 3... before the key is added,
+                    // so a new key column has unique non-null values.
                     if (dtSource.Select("Column_Name='" + (string)dr["Column_Name"] + "'").Length < 1)
                     {
                         try
@@ -615,14 +615,16 @@ namespace Drarivan.C
 
             /// <summary>
             /// Numbers the rows in load order starting at 1. For example, three rows get 1, 2 and
-            /// 3. A table without a data object class fails on the cast result being null.
+            /// 3. A row that already has a value keeps it. A table without a data object class fails
+            /// on the cast result being null.
             /// </summary>
             private void AddDefaultColumnValue(string TableName, string ColumnName, IDbTransaction Trans = null)
             {                
                 DataObject.Base pmt = (DataObject.Base)GetDataObject(TableName);
                 DataTable dt = pmt.Load(null, Trans);
                 for (int i = 0; i < dt.Rows.Count; i++)                
-                    dt.Rows[i][ColumnName] = i + 1;
+                    if (dt.Rows[i][ColumnName] == DBNull.Value)
+                        dt.Rows[i][ColumnName] = i + 1;
                 pmt.Save(dt, Trans);
                 pmt = null;
 

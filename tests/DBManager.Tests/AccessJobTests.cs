@@ -135,6 +135,16 @@ namespace DBManager.Tests
         }
 
         [Fact]
+        public void UpdateTableKeysAColumnWithoutRenumberingItsValues()
+        {
+            string file = StartWithVersions("CREATE TABLE Versions ([Version] TEXT(255), [UpdateDate] DATETIME);"
+                + "INSERT INTO Versions VALUES ('" + VersionName + "', '2026-08-01 00:00:00')");
+            Global.newDB.UpdateTable("Versions");
+            Assert.Equal("Version TEXT(255) key, UpdateDate DATETIME", Columns(file, "Versions"));
+            Assert.Equal(VersionName + " 2026-08-01", Versions());
+        }
+
+        [Fact]
         public void RenameColumnKeepsTheData()
         {
             string file = StartWithVersions("CREATE TABLE Versions ([Version] TEXT(255) PRIMARY KEY, [Updated] DATETIME);"
