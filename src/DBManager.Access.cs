@@ -141,15 +141,15 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Returns the shared connection. A non-empty connection string always replaces it with
-            /// a new unopened connection, which drops the reference to the old one.
+            /// Returns the shared connection. A non-empty connection string gives a new unopened
+            /// connection of the caller's own and leaves the shared one and its transaction as they are.
             /// </summary>
             internal OleDbConnection GetConnection(string ConnectionString = "")
             {
                 if (ConnectionString == "")
                     ConnectionString = this.ConnectionString();
                 else
-                    _con = null;
+                    return new OleDbConnection(ConnectionString);
                 if (_con == null)
                     _con = new OleDbConnection(ConnectionString);
                 else if (_con.State == ConnectionState.Closed)
@@ -498,6 +498,9 @@ namespace Drarivan.C
                 //---Update Data from Old Column
                 qry = "Update " + TableName + " Set " + NewColumnName + "=" + OldColumnName;
                 res = ExecuteNonQuery(qry);
+                // The old column stays when its data could not be copied.
+                if (res < 0)
+                    return;
                 // Delete Old Column
                 qry = "Alter Table " + TableName + " Drop Column " + OldColumnName;
                 res = ExecuteNonQuery(qry);
@@ -560,11 +563,8 @@ namespace Drarivan.C
                 StringBuilder createQry = new StringBuilder(qry);
                 string createDelimiter = " Add ";
 
-                StringBuilder alterQry = new StringBuilder(qry);
-                string alterDelemiter = " Alter ";
-
-                // All missing columns go into one ALTER TABLE ... ADD, and all changed columns
-                // into one ALTER, so each is a single statement.
+                // All missing columns go into one ALTER TABLE ... ADD. Each changed column gets an
+                // ALTER of its own, because Jet alters one column a statement.
                 foreach (DataRow dr in dtTemplate.Rows)
                 {
                     DataRow[] drs = dtSource.Select("Column_Name='" + (string)dr["Column_Name"] + "'");
@@ -578,17 +578,12 @@ namespace Drarivan.C
                     {
                         //---Alter 
                         if (GetStringDataType(drs[0]) != GetStringDataType(dr))
-                        {
-                            alterQry.Append(alterDelemiter).Append(dr["Column_Name"]).Append(" ").Append(GetStringDataType(dr));
-                            alterDelemiter = ",";
-                        }
+                            ExecuteNonQuery(new StringBuilder(qry).Append(" Alter ").Append(dr["Column_Name"]).Append(" ").Append(GetStringDataType(dr)).ToString());
 
                     }
                 }
                 if (createDelimiter == ",")
                     ExecuteNonQuery(createQry.ToString());
-                if (alterDelemiter == ",")
-                    ExecuteNonQuery(alterQry.ToString());
                 
 
                 //------- PK
@@ -596,8 +591,8 @@ namespace Drarivan.C
                 dtSource = GetPK_Schema(TableName);
                 foreach (DataRow dr in dtTemplate.Rows)
                 {
-                    // Existing rows are numbered 1, 2, 3... before the key is added, so the new
-                    // key column has unique non-null values.
+                    // Existing rows without a value are numbered 1, 2, 3... before the key is added,
+                    // so a new key column has unique non-null values.
                     if (dtSource.Select("Column_Name='" + (string)dr["Column_Name"] + "'").Length < 1)
                     {
                         try
@@ -620,22 +615,24 @@ namespace Drarivan.C
 
             /// <summary>
             /// Numbers the rows in load order starting at 1. For example, three rows get 1, 2 and
-            /// 3. A table without a data object class fails on the cast result being null.
+            /// 3. A row that already has a value keeps it. A table without a data object class fails
+            /// on the cast result being null.
             /// </summary>
             private void AddDefaultColumnValue(string TableName, string ColumnName, IDbTransaction Trans = null)
             {                
                 DataObject.Base pmt = (DataObject.Base)GetDataObject(TableName);
                 DataTable dt = pmt.Load(null, Trans);
                 for (int i = 0; i < dt.Rows.Count; i++)                
-                    dt.Rows[i][ColumnName] = i + 1;
+                    if (dt.Rows[i][ColumnName] == DBNull.Value)
+                        dt.Rows[i][ColumnName] = i + 1;
                 pmt.Save(dt, Trans);
                 pmt = null;
 
             }
 
             /// <summary>
-            /// Overwrites live rows with template values, matched by the first primary key column.
-            /// Rows missing in the live table are not inserted.
+            /// Overwrites live rows with template values, matched by all primary key columns. Rows
+            /// missing in the live table are not inserted, and a table without a key is left as is.
             /// </summary>
             internal void UpdateDefaultData(string TableName, OleDbCommand cmd = null, string SelectSource = "")
             {
@@ -662,20 +659,17 @@ namespace Drarivan.C
                 da.Fill(dt);
 
 
-                // Marking every row Modified makes the adapter send an UPDATE for each one.
-                foreach (DataRow dr in dt.Rows)
-                    dr.SetModified();
-                DataColumn PK = new DataColumn();
+                // Marking every row Modified makes the adapter send an UPDATE for each one. Without
+                // a key no live row can be matched, so none is marked.
                 if (dt.PrimaryKey.Length != 0)
-                    PK = dt.PrimaryKey[0];
-                else
-                    PK.ColumnName = "NotPrimaryKey";
+                    foreach (DataRow dr in dt.Rows)
+                        dr.SetModified();
 
                 cmd.CommandText = "Update " + TableName + " Set ";
                 string delimiter = " ";
                 foreach (DataColumn C in dt.Columns)
                 {
-                    if (C.ColumnName != PK.ColumnName)
+                    if (Array.IndexOf(dt.PrimaryKey, C) < 0)
                     {
                         cmd.CommandText = cmd.CommandText + delimiter + "[" + C.ColumnName + "]=[@" + C.ColumnName + "]";
                         delimiter = ",";
@@ -686,14 +680,18 @@ namespace Drarivan.C
                                            C.ColumnName, DataRowVersion.Current, null));
                     }
                 }
-                if (dt.PrimaryKey.Length != 0)
+                delimiter = " Where ";
+                foreach (DataColumn PK in dt.PrimaryKey)
                 {
-                    cmd.CommandText = cmd.CommandText + " Where " + PK.ColumnName + "=@" + PK.ColumnName;
+                    cmd.CommandText = cmd.CommandText + delimiter + PK.ColumnName + "=@" + PK.ColumnName;
+                    delimiter = " And ";
                     cmd.Parameters.Add(new OleDbParameter("@" + PK.ColumnName, GetDBType(PK),
                                        PK.MaxLength, ParameterDirection.Input, true, Convert.ToByte(0), Convert.ToByte(0),
                                        PK.ColumnName, DataRowVersion.Current, null));
                 }
                 da.UpdateCommand = cmd;
+                // A template row missing in the live table updates nothing; the rows after it still go.
+                da.ContinueUpdateOnError = true;
                 try
                 {
                     int res = da.Update(dt);
@@ -804,7 +802,7 @@ namespace Drarivan.C
 
             /// <summary>
             /// Runs DDL or DML on the shared connection, inside the active transaction if there is
-            /// one. Errors are logged and the method returns 0.
+            /// one. Errors are logged and the method returns -1.
             /// </summary>
             private int ExecuteNonQuery(string qry)
             {
@@ -819,6 +817,7 @@ namespace Drarivan.C
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    ret = -1;
                 }
                 finally
                 {
@@ -910,8 +909,9 @@ namespace Drarivan.C
                                 break;
                         }
                         break;
+                    // Jet reports a Memo as 130 with length 0.
                     case 130:
-                        ret = "Text(" + length.ToString() + ")";
+                        ret = length == 0 ? "Memo" : "Text(" + length.ToString() + ")";
                         break;
                     case 131:
                         ret = "Currency";
@@ -1052,13 +1052,14 @@ namespace Drarivan.C
                     try
                     {
                         // An existing file is overwritten only after confirmation. Answering No
-                        // still ends with the success message.
+                        // creates nothing.
                         if (System.IO.File.Exists(dlg.FileName))
                         {
                             if (MessageBox.Show("ไฟล์ " + dlg.FileName + " มีอยู่แล้ว ต้องการบันทึกซ้ำ ?", Global.Config.MessageBoxTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question)
-                                == DialogResult.Yes)
-                                if (!CreateNewDB(File, Path, IsCurrentDB))
-                                    throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
+                                != DialogResult.Yes)
+                                return false;
+                            if (!CreateNewDB(File, Path, IsCurrentDB))
+                                throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");
                         }
                         else if (!CreateNewDB(File, Path, IsCurrentDB))
                             throw new Exception("ไม่สามารถสร้างฐานข้อมูลใหม่ได้");

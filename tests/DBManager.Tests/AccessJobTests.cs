@@ -88,6 +88,18 @@ namespace DBManager.Tests
         }
 
         [Fact]
+        public void ALinkDatabaseTestInATransactionLeavesNoConnectionOpen()
+        {
+            Host.Start(Access);
+            Host.NewAccess("link.mdb");
+            IDbConnection shared = Global.newDB.BeginTransaction().Connection;
+            Assert.True(Global.newDB.TestConnectDB("Shop_45", new Drarivan.C.FileSetting.DB.LinkDB
+                { DBType = "Access", ProductName = "Shop_45", CreateFilePath = Host.Folder, DatabaseName = "link.mdb" }));
+            Global.newDB.CommitTransaction();
+            Assert.Equal(ConnectionState.Closed, shared.State);
+        }
+
+        [Fact]
         public void ADeletedTableIsCopiedBackWithItsKey()
         {
             string file = Host.Start(Access);
@@ -100,12 +112,36 @@ namespace DBManager.Tests
         }
 
         [Fact]
-        public void UpdateTableAddsAColumnAndChangesAType()
+        public void UpdateTableAddsATemplateMemoColumnAsMemo()
         {
-            string file = StartWithVersions("CREATE TABLE Versions ([Version] TEXT(50) PRIMARY KEY); INSERT INTO Versions VALUES ('" + VersionName + "')");
+            TemplateJobTests.WithTemplateTable("Notes", "CREATE TABLE Notes ([ID] INTEGER PRIMARY KEY, [Body] MEMO)", () =>
+            {
+                string file = Host.Start(Access);
+                Sql(file, "DROP TABLE Notes; CREATE TABLE Notes ([ID] INTEGER PRIMARY KEY)");
+                Global.newDB.UpdateTable("Notes");
+                Assert.Equal("ID INTEGER key, Body Memo", Columns(file, "Notes"));
+            });
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData(", [UpdateDate] TEXT(20)")]
+        public void UpdateTableAddsAColumnAndChangesTypes(string updateDate)
+        {
+            string file = StartWithVersions("CREATE TABLE Versions ([Version] TEXT(50) PRIMARY KEY" + updateDate + "); INSERT INTO Versions ([Version]) VALUES ('" + VersionName + "')");
             Global.newDB.UpdateTable("Versions");
             Assert.Equal("Version Text(255) key, UpdateDate Date", Columns(file, "Versions"));
             Assert.Equal(VersionName, Query("SELECT Version FROM Versions").Rows.Cast<DataRow>().Single()[0]);
+        }
+
+        [Fact]
+        public void UpdateTableKeysAColumnWithoutRenumberingItsValues()
+        {
+            string file = StartWithVersions("CREATE TABLE Versions ([Version] TEXT(255), [UpdateDate] DATETIME);"
+                + "INSERT INTO Versions VALUES ('" + VersionName + "', '2026-08-01 00:00:00')");
+            Global.newDB.UpdateTable("Versions");
+            Assert.Equal("Version TEXT(255) key, UpdateDate DATETIME", Columns(file, "Versions"));
+            Assert.Equal(VersionName + " 2026-08-01", Versions());
         }
 
         [Fact]
@@ -116,6 +152,19 @@ namespace DBManager.Tests
             Global.newDB.RenameColumn("Versions", "Updated", "UpdateDate");
             Assert.Equal("Version TEXT(255) key, UpdateDate Date", Columns(file, "Versions"));
             Assert.Equal(VersionName + " 2026-08-01", Versions());
+        }
+
+        [Fact]
+        public void ARenameWhoseDataCannotBeCopiedKeepsTheOldColumn()
+        {
+            // The UPDATE names the new column unbracketed, which a reserved word like Order fails.
+            TemplateJobTests.WithTemplateTable("Items", "CREATE TABLE Items ([ID] INTEGER PRIMARY KEY, [Order] INTEGER)", () =>
+            {
+                string file = Host.Start(Access);
+                Sql(file, "DROP TABLE Items; CREATE TABLE Items ([ID] INTEGER PRIMARY KEY, [Sort] INTEGER); INSERT INTO Items VALUES (1, 5)");
+                Global.newDB.RenameColumn("Items", "Sort", "Order");
+                Assert.Equal(5L, TemplateJobTests.Read(file, "SELECT Sort FROM Items").Rows[0][0]);
+            });
         }
 
         [Fact]
@@ -138,6 +187,23 @@ namespace DBManager.Tests
 
             Global.newDB.AddDefaultData("Versions");
             Assert.Equal(VersionName + " 2026-08-01", Versions());
+        }
+
+        [Theory]
+        [InlineData("", "UPDATE Settings SET V=0 WHERE N='a'", "g a 0; g b 2")]
+        [InlineData(", PRIMARY KEY ([G], [N])", "UPDATE Settings SET V=0", "g a 1; g b 2")]
+        [InlineData(", PRIMARY KEY ([N])", "DELETE FROM Settings WHERE N='a'; UPDATE Settings SET V=0", "g b 2")]
+        public void DefaultDataGoesOnlyToTheRowOfItsKey(string key, string change, string expected)
+        {
+            TemplateJobTests.WithTemplateTable("Settings", "CREATE TABLE Settings ([G] TEXT(10), [N] TEXT(10), [V] INTEGER" + key + ");"
+                + "INSERT INTO Settings VALUES ('g', 'a', 1), ('g', 'b', 2)", () =>
+            {
+                string file = Host.Start(Access);
+                Sql(file, change);
+                Global.newDB.UpdateDefaultData("Settings");
+                Assert.Equal(expected, string.Join("; ", TemplateJobTests.Read(file, "SELECT * FROM Settings ORDER BY N").Rows.Cast<DataRow>()
+                    .Select(r => string.Join(" ", r.ItemArray))));
+            });
         }
 
         [Fact]
