@@ -514,6 +514,7 @@ namespace Drarivan.C
                 string cmd = "Drop VIEW " + ViewName;
                 
                 ExecuteNonQuery(cmd.ToString());              
+                ExecuteNonQuery("Create VIEW " + ViewName + " AS " + qry);
                 
             }
           

@@ -168,12 +168,12 @@ namespace DBManager.Tests
         }
 
         [Fact]
-        public void UpdateViewDropsTheView()
+        public void UpdateViewReplacesTheView()
         {
-            string file = Host.Start(Access);
-            Sql(file, "CREATE VIEW qryVersions AS SELECT Version FROM Versions");
-            Global.newDB.UpdateView("qryVersions", "SELECT * FROM Versions");
-            Assert.Empty(TemplateJobTests.Read(file, "SELECT name FROM sqlite_master WHERE type='view'").Rows);
+            Host.Start(Access);
+            Global.newDB.UpdateView("qryVersions", "SELECT Version FROM Versions");
+            Global.newDB.UpdateView("qryVersions", "SELECT UpdateDate FROM Versions");
+            Assert.Equal("UpdateDate", Query("SELECT * FROM qryVersions").Columns.Cast<DataColumn>().Single().ColumnName);
         }
 
         [Fact]
