@@ -40,9 +40,9 @@ namespace System.Data.OleDb
                 foreach (object[] column in JetSql.Rows(Inner, null, "PRAGMA table_info([" + table + "])"))
                 {
                     string type = (string)column[2];
-                    (int code, object length, object precision) = DescribeType(type);
+                    (int code, object length, object precision, object scale) = DescribeType(type);
                     dt.Rows.Add(table, column[1], Convert.ToInt64(column[0]) + 1, !(column[4] is DBNull), column[4],
-                        JetSql.IsAutoNumber(type) ? 90L : 122L, Convert.ToInt64(column[3]) == 0, code, length, precision, DBNull.Value);
+                        JetSql.IsAutoNumber(type) ? 90L : 122L, Convert.ToInt64(column[3]) == 0, code, length, precision, scale);
                 }
             }
             else if (schema == OleDbSchemaGuid.Primary_Keys)
@@ -68,26 +68,28 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
-        /// The OLE DB DATA_TYPE, CHARACTER_MAXIMUM_LENGTH and NUMERIC_PRECISION of a declared
-        /// column type. Memo (and TEXT without a length) is reported as Jet reports a Memo: 130
-        /// (a string) with length 0.
+        /// The OLE DB DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION and NUMERIC_SCALE of a
+        /// declared column type. Memo (and TEXT without a length) is reported as Jet reports a Memo:
+        /// 130 (a string) with length 0; DECIMAL(p,s) as 131 with its precision (18) and scale (0).
         /// </summary>
-        private static (int, object, object) DescribeType(string declared)
+        private static (int, object, object, object) DescribeType(string declared)
         {
-            Match type = Regex.Match(declared, @"^\s*(\w*)\s*(\(\s*(\d+))?");
+            Match type = Regex.Match(declared, @"^\s*(\w*)\s*(\(\s*(\d+)\s*(,\s*(\d+))?)?");
             object none = DBNull.Value;
             switch (type.Groups[1].Value.ToUpperInvariant())
             {
-                case "COUNTER": case "INT": case "INTEGER": case "LONG": return (3, none, 10);
-                case "SMALLINT": case "SHORT": return (2, none, 5);
-                case "SINGLE": return (4, none, 7);
-                case "DOUBLE": case "FLOAT": case "REAL": return (5, none, 15);
-                case "CURRENCY": case "MONEY": return (6, none, 19);
-                case "DATE": case "DATETIME": return (7, none, none);
-                case "YESNO": case "BIT": case "BOOLEAN": return (11, none, none);
-                case "BYTE": case "TINYINT": return (17, none, 3);
-                case "LONGBINARY": case "BLOB": return (128, 0L, none);
-                default: return type.Groups[3].Success ? (130, long.Parse(type.Groups[3].Value), none) : (130, 0L, none);
+                case "COUNTER": case "INT": case "INTEGER": case "LONG": return (3, none, 10, none);
+                case "SMALLINT": case "SHORT": return (2, none, 5, none);
+                case "SINGLE": return (4, none, 7, none);
+                case "DOUBLE": case "FLOAT": case "REAL": return (5, none, 15, none);
+                case "CURRENCY": case "MONEY": return (6, none, 19, none);
+                case "DECIMAL": case "NUMERIC": return (131, none, type.Groups[3].Success ? int.Parse(type.Groups[3].Value) : 18,
+                    type.Groups[5].Success ? short.Parse(type.Groups[5].Value) : (short)0);
+                case "DATE": case "DATETIME": return (7, none, none, none);
+                case "YESNO": case "BIT": case "BOOLEAN": return (11, none, none, none);
+                case "BYTE": case "TINYINT": return (17, none, 3, none);
+                case "LONGBINARY": case "BLOB": return (128, 0L, none, none);
+                default: return type.Groups[3].Success ? (130, long.Parse(type.Groups[3].Value), none, none) : (130, 0L, none, none);
             }
         }
 

@@ -27,6 +27,9 @@ namespace DBManager.Tests
         {
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
                 new System.Reflection.AssemblyName(e.Name).Name == "Drarivan.Shop.C" ? typeof(Host).Assembly : null;
+            // Mono's file dialogs may open on the desktop folder and stop on a message box when
+            // it is missing, as it is on a bare machine.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         }
 
         public static string NewFolder()

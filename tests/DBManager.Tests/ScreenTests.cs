@@ -147,6 +147,23 @@ namespace DBManager.Tests
         }
 
         [Fact]
+        public void DeclinedOverwriteOfANewDatabaseMakesNothing()
+        {
+            Host.Start(SQLite);
+            string existing = Host.NewSqlite("New.db");
+            bool told = false, made = true;
+            using (Host.Answer(DialogResult.OK, seen: box => told = true))
+                Guard(() =>
+                {
+                    Host.Answer(DialogResult.OK, existing);
+                    Host.Answer(DialogResult.No);
+                    made = Global.newDB.Dialog.NewDB();
+                });
+            Assert.False(made);
+            Assert.False(told);
+        }
+
+        [Fact]
         public void SaveAsCopiesTheAccessDatabaseAndMakesTheCopyCurrent()
         {
             string current = Host.Start(Access);

@@ -173,10 +173,11 @@ namespace DBManager.Tests
         {
             WithProducts("CREATE TABLE Products (ID int NOT NULL PRIMARY KEY, Name nvarchar(50), Price nvarchar(20), Old nvarchar(5));"
                 + "INSERT INTO Products VALUES (5, 'a', '1.5', 'x'), (7, 'b', '2', 'y')",
-                "CREATE TABLE Products ([ID] INTEGER, [Name] TEXT(50), [Price] CURRENCY, [Added] DATETIME, PRIMARY KEY ([ID]))", () =>
+                "CREATE TABLE Products ([ID] INTEGER, [Name] TEXT(50), [Price] CURRENCY, [Added] DATETIME, [Rate] DECIMAL(10,2), PRIMARY KEY ([ID]))", () =>
             {
                 Global.newDB.UpdateTable("Products");
-                Assert.Equal("ID int key, Name nvarchar, Price money, Added datetime", Columns("Products"));
+                Assert.Equal("ID int key, Name nvarchar, Price money, Added datetime, Rate decimal", Columns("Products"));
+                Assert.Equal("decimal(10,2)", Read("Shop", "SELECT type FROM pragma_table_info('Products') WHERE name='Rate'").Rows[0][0]);
                 Assert.Equal("5 a 1.5 , 7 b 2 ", Products());
             });
         }

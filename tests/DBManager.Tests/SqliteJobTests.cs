@@ -203,20 +203,6 @@ namespace DBManager.Tests
         }
 
         [Fact]
-        public void DeclinedOverwriteOfANewDatabaseMakesNothing()
-        {
-            Host.Start(Global.Config.eDBType.SQLite);
-            string existing = Host.NewSqlite("New.db");
-            bool told = false, made;
-            using (Host.Answer(DialogResult.OK, existing))
-            using (Host.Answer(DialogResult.No))
-            using (Host.Answer(DialogResult.OK, seen: box => told = true))
-                made = Global.newDB.Dialog.NewDB();
-            Assert.False(made);
-            Assert.False(told);
-        }
-
-        [Fact]
         public void SchemaChangesTakeEffectOrReportFailure()
         {
             string file = Host.Start(Global.Config.eDBType.SQLite);
