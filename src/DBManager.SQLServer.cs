@@ -995,8 +995,10 @@ namespace Drarivan.C
                 {
                     try
                     {
+                        // A screen closed without making the database (cancelled) gives false.
                         using (frmLookup frm = new frmLookup(new uSQLNewDB()))
-                            frm.ShowDialog();
+                            if (frm.ShowDialog() != DialogResult.OK)
+                                return false;
                     }
                     catch (Exception ex)
                     {

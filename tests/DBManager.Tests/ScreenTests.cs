@@ -219,7 +219,9 @@ namespace DBManager.Tests
                     Type(form, "txtPath", Host.Folder);
                     Click(form, "btnCreate");
                 });
-                Global.newDB.Dialog.NewDB();
+                Assert.True(Global.newDB.Dialog.NewDB());
+                OnNextForm(form => Click(form, "btnCancel"));
+                Assert.False(Global.newDB.Dialog.NewDB());
             });
 
             Assert.True(File.Exists(Path.Combine(Host.Folder, "NewShop.mdf")));
