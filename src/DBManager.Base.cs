@@ -24,6 +24,14 @@ namespace Drarivan.C
             protected Base() { }
 
             /// <summary>
+            /// The row filter that finds a key value: a text value is quoted, others are written as is.
+            /// </summary>
+            protected static string KeyFilter(string pk, object value)
+            {
+                return String.Format(pk + (value is string ? "='{0}'" : "={0}"), value.ToString().Replace("'", "''"));
+            }
+
+            /// <summary>
             /// Inserts template rows through the table's data object. With IsNewDataOnly, only rows
             /// whose first key value is missing are inserted. Nothing is saved when no rows
             /// qualify.
@@ -53,7 +61,7 @@ namespace Drarivan.C
                         DataTable dtP = t.GetTable(TableName, Template.eTableType.Primary);
                         if (pk != "")
                         {                            
-                            dv.RowFilter = String.Format(pk + (dr[pk] is string ? "='{0}'" : "={0}"), dr[pk].ToString().Replace("'", "''"));
+                            dv.RowFilter = KeyFilter(pk, dr[pk]);
                             if (dv.Count == 0)
                             {
                                 dr.SetAdded();

@@ -963,8 +963,7 @@ namespace Drarivan.C
                         DataTable dtP = t.GetTable(TableName, Template.eTableType.Primary);
                         if (pk != "")
                         {                            
-                            // A text key is quoted in the filter; other keys are written as is.
-                            dv.RowFilter = String.Format(pk + (dr[pk] is string ? "='{0}'" : "={0}"), dr[pk].ToString().Replace("'", "''"));
+                            dv.RowFilter = KeyFilter(pk, dr[pk]);
                             if (dv.Count == 0)
                             {
                                 dr.SetAdded();
