@@ -831,22 +831,10 @@ namespace Drarivan.C
                     // each one is re-created for the link's provider through AddParameter with
                     // the name and value only.
                     Global.Config.eDBType linkType = Global.Config.GetDBTypeEnum(Global.Config.usedLinkDB.DBType);
-                    if(Global.Config.DatabaseType != Global.Config.eDBType.SQLServer)
+                    for (int i = 0; i < ParameterCollection.Count; i++)
                     {
-                        for (int i = 0; i < ParameterCollection.Count; i++)
-                            Global.newDB.AddParameter(cmd, ((IDataParameter)ParameterCollection[i]).ParameterName, ((IDataParameter)ParameterCollection[i]).Value, linkType);
-                    }
-                    else
-                    {
-                        for (int i = 0; i < ParameterCollection.Count; i++)
-                        {
-                            // This cast assumes every parameter came from SqlClient, which holds
-                            // when the configured backend is SQL Server.
-                            System.Data.SqlClient.SqlParameter p = (System.Data.SqlClient.SqlParameter)ParameterCollection[i];
-                            Global.newDB.AddParameter(cmd, p.ParameterName, p.Value, linkType);
-
-                        }
-
+                        IDataParameter p = (IDataParameter)ParameterCollection[i];
+                        Global.newDB.AddParameter(cmd, p.ParameterName, p.Value, linkType);
                     }
                 }
                 // The connection comes from the link database, not the configured one.
