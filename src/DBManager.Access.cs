@@ -507,7 +507,7 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Only drops the view. qry is not used.
+            /// Drops the view and creates it again from qry.
             /// </summary>
             internal void UpdateView(string ViewName, string qry)
             { 
