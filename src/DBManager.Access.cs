@@ -240,7 +240,6 @@ namespace Drarivan.C
                     strProdName = strProdName.Replace("CarService", "Car Service");
                 string VersionName = new StringBuilder(Global.Config.CompanyName).Append(" ").Append(strProdName + " Manager")
                     .Append(" ").Append(version).ToString();
-                string filename = LinkDB.CreateFilePath + "//" + LinkDB.DatabaseName;
                 OleDbCommand cmd = new OleDbCommand();
                 cmd.Connection = GetConnection(ConnectionString(LinkDB));
                 cmd.Connection.Open();
@@ -486,7 +485,6 @@ namespace Drarivan.C
                 if (NewColumnName == OldColumnName)
                     return;
                 ///------ Add New Column
-                DataTable dtTarget = GetColumnSchema(TableName);
                 string qry = "Alter Table " + TableName + " Add " + NewColumnName;
                 Template t = new Template();
                 DataTable dtTemplate = t.GetColumnSchema(TableName);
@@ -494,16 +492,16 @@ namespace Drarivan.C
                 // The new name must exist in the template, otherwise drs1[0] throws
                 // IndexOutOfRangeException.
                 qry = qry + " " + GetStringDataType(drs1[0]);
-                int res = ExecuteNonQuery(qry);
+                ExecuteNonQuery(qry);
                 //---Update Data from Old Column
                 qry = "Update " + TableName + " Set " + NewColumnName + "=" + OldColumnName;
-                res = ExecuteNonQuery(qry);
+                int res = ExecuteNonQuery(qry);
                 // The old column stays when its data could not be copied.
                 if (res < 0)
                     return;
                 // Delete Old Column
                 qry = "Alter Table " + TableName + " Drop Column " + OldColumnName;
-                res = ExecuteNonQuery(qry);
+                ExecuteNonQuery(qry);
             }
 
             /// <summary>
@@ -511,17 +509,14 @@ namespace Drarivan.C
             /// </summary>
             internal void UpdateView(string ViewName, string qry)
             { 
-                string cmd = "Drop VIEW " + ViewName;
-                
-                ExecuteNonQuery(cmd.ToString());              
+                ExecuteNonQuery("Drop VIEW " + ViewName);
                 ExecuteNonQuery("Create VIEW " + ViewName + " AS " + qry);
                 
             }
           
             internal bool DeleteTable(string TableName)
             {
-                string cmd = "Drop Table " + TableName;                
-                ExecuteNonQuery(cmd.ToString());
+                ExecuteNonQuery("Drop Table " + TableName);
                 return true;
             }
 
@@ -695,7 +690,7 @@ namespace Drarivan.C
                 da.ContinueUpdateOnError = true;
                 try
                 {
-                    int res = da.Update(dt);
+                    da.Update(dt);
                 }
                 catch (Exception ex)
                 {

@@ -57,8 +57,6 @@ namespace Drarivan.C
 
                     if (IsNewDataOnly)
                     {
-                       
-                        DataTable dtP = t.GetTable(TableName, Template.eTableType.Primary);
                         if (pk != "")
                         {                            
                             dv.RowFilter = KeyFilter(pk, dr[pk]);

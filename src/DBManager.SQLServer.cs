@@ -247,7 +247,7 @@ namespace Drarivan.C
             /// </summary>
             public bool IsConfigDB()
             {
-                string ServerName = Environment.MachineName.ToString();
+                string ServerName = Environment.MachineName;
                 string Msg = "";
                 try
                 {
@@ -959,8 +959,6 @@ namespace Drarivan.C
 
                     if (IsNewDataOnly)
                     {
-                       
-                        DataTable dtP = t.GetTable(TableName, Template.eTableType.Primary);
                         if (pk != "")
                         {                            
                             dv.RowFilter = KeyFilter(pk, dr[pk]);
@@ -1042,7 +1040,6 @@ namespace Drarivan.C
                 {
 
                     Server s = new Server(_currentDB.ServerName);
-                    ServerConnection myCon = s.ConnectionContext;
                     ConfigConnectionContext(s);
                     Database db = s.Databases[_currentDB.DatabaseName];
                     s = null;
@@ -1351,7 +1348,7 @@ namespace Drarivan.C
                         // A column that is already the key keeps its values.
                         if (!tb.Columns[PkName].Identity && !tb.Columns[PkName].InPrimaryKey)
                         {
-                            int i = cmd.ExecuteNonQuery();
+                            cmd.ExecuteNonQuery();
                         }
                     }
                     finally

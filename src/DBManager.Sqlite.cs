@@ -66,11 +66,10 @@ namespace Drarivan.C
             }
 
             /// <summary>
-            /// Builds the path from the link and delegates. The local conString is not used.
+            /// Builds the path from the link and delegates.
             /// </summary>
             protected internal string ConnectionString(DB.LinkDB linkDB)
             {
-                StringBuilder conString = new StringBuilder(Provider);
                 string pfile = linkDB.CreateFilePath + "\\" + linkDB.DatabaseName;
                 return ConnectionString(pfile) ;
             }
@@ -104,9 +103,7 @@ namespace Drarivan.C
                 // leaves it off by default.
                 get
                 {
-                    string property = "";
-                    property += "foreign keys=true;";                                        
-                    return property + "Version=3;Data Source =";
+                    return "foreign keys=true;Version=3;Data Source =";
 
                 }
             }
@@ -463,25 +460,23 @@ namespace Drarivan.C
                 if (NewColumnName == OldColumnName)
                     return;
                 ///------ Add New Column
-                DataTable dtTarget = GetColumnSchema(TableName, "");
                 string qry = "Alter Table " + TableName + " Add " + NewColumnName;
                 Template t = new Template();
                 DataTable dtTemplate = t.GetColumnSchema(TableName);
                 DataRow[] drs1 = dtTemplate.Select("Column_Name='" + NewColumnName + "'");
                 qry = qry + " " + GetEquivalentType(drs1[0]);
-                int res = ExecuteNonQuery(qry);
+                ExecuteNonQuery(qry);
                 //---Update Data from Old Column
                 qry = "Update " + TableName + " Set " + NewColumnName + "=" + OldColumnName;
-                res = ExecuteNonQuery(qry);
+                ExecuteNonQuery(qry);
                 // Delete Old Column
                 qry = "Alter Table " + TableName + " Drop Column " + OldColumnName;
-                res = ExecuteNonQuery(qry);
+                ExecuteNonQuery(qry);
             }
 
             internal void UpdateView(string ViewName, string qry)
             {              
-                string cmd = "Drop VIEW " + ViewName;
-                ExecuteNonQuery(cmd.ToString());
+                ExecuteNonQuery("Drop VIEW " + ViewName);
                 ExecuteNonQuery("Create VIEW " + ViewName + " AS " + qry);
             }
             
@@ -491,11 +486,11 @@ namespace Drarivan.C
             /// </summary>
             internal bool DeleteTable(string TableName)
             {
-                string cmd = "BEGIN TRANSACTION;" +
+                string qry = "BEGIN TRANSACTION;" +
                              "Drop Table " + TableName + " ;" +
                              "Commit;";
                 
-                return ExecuteNonQuery(cmd.ToString()) != -1;
+                return ExecuteNonQuery(qry) != -1;
             }
 
             private void DropConstaint(string TableName)
@@ -585,9 +580,7 @@ namespace Drarivan.C
                 ///----- Create
                 Template t = new Template();
                 DataTable dtTemplate = t.GetColumnSchema(TableName);
-                string qrystart = "";
-
-                StringBuilder createQry = new StringBuilder(qrystart);
+                StringBuilder createQry = new StringBuilder();
                 string createDelimiter = "";
                
                 foreach (DataRow dr in dtTemplate.Rows)
@@ -710,7 +703,7 @@ namespace Drarivan.C
                 da.UpdateCommand = cmd;
                 try
                 {
-                    int res = da.Update(dt);
+                    da.Update(dt);
                 }
                 catch (Exception ex)
                 {

@@ -200,7 +200,6 @@ namespace Drarivan.C
             // current culture, so the string must match it.
             if (strDate != "")
                 d = Convert.ToDateTime(strDate);
-                DateTime cluentDate = DateTime.MinValue;
                 DataObject.Versions v = new DataObject.Versions(Global.Config.DatabaseType);
                 v.Load();
                 // A null UpdateDate is treated as MinValue, so any real reference date makes the
@@ -820,11 +819,9 @@ namespace Drarivan.C
                 // is. Only its connection is replaced.
                 if (cmd.GetType().Name != LinkDBCMD.GetType().Name)
                 {
-                    string qry = cmd.CommandText;                    
                     // The original parameter collection is kept so its parameters can be copied
                     // onto the new command.
                     IDataParameterCollection ParameterCollection = cmd.Parameters;
-                    cmd.CommandText = qry;
                     LinkDBCMD.CommandText = cmd.CommandText;
                     cmd = LinkDBCMD;
                     // A parameter of the configured provider cannot join the link's command, so
