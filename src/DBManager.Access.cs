@@ -413,15 +413,15 @@ namespace Drarivan.C
                 dtSource = t.GetPK_Schema(TableName);
                 dtTarget = GetPK_Schema(TableName);
                 string pkName = "";
-                string delimiter2 = "";
+                string pkDelimiter = "";
                 // Only primary key columns absent from the live key are collected. They are joined
                 // with commas into one ADD PRIMARY KEY.
                 foreach (DataRow dr in dtSource.Rows)
                 {
                     if (dtTarget.Select("Column_Name='" + (string)dr["Column_Name"] + "'").Length < 1)
                     {
-                        pkName = pkName + delimiter2 + (String)dr["Column_Name"];
-                        delimiter2 = ",";
+                        pkName = pkName + pkDelimiter + (String)dr["Column_Name"];
+                        pkDelimiter = ",";
 
                     }
                 }
@@ -488,10 +488,10 @@ namespace Drarivan.C
                 string qry = "Alter Table " + TableName + " Add " + NewColumnName;
                 Template t = new Template();
                 DataTable dtTemplate = t.GetColumnSchema(TableName);
-                DataRow[] drs1 = dtTemplate.Select("Column_Name='" + NewColumnName + "'");
-                // The new name must exist in the template, otherwise drs1[0] throws
+                DataRow[] drsTemplate = dtTemplate.Select("Column_Name='" + NewColumnName + "'");
+                // The new name must exist in the template, otherwise drsTemplate[0] throws
                 // IndexOutOfRangeException.
-                qry = qry + " " + GetStringDataType(drs1[0]);
+                qry = qry + " " + GetStringDataType(drsTemplate[0]);
                 ExecuteNonQuery(qry);
                 //---Update Data from Old Column
                 qry = "Update " + TableName + " Set " + NewColumnName + "=" + OldColumnName;
@@ -616,13 +616,13 @@ namespace Drarivan.C
             /// </summary>
             private void AddDefaultColumnValue(string TableName, string ColumnName, IDbTransaction Trans = null)
             {                
-                DataObject.Base pmt = (DataObject.Base)GetDataObject(TableName);
-                DataTable dt = pmt.Load(null, Trans);
+                DataObject.Base dataObject = (DataObject.Base)GetDataObject(TableName);
+                DataTable dt = dataObject.Load(null, Trans);
                 for (int i = 0; i < dt.Rows.Count; i++)                
                     if (dt.Rows[i][ColumnName] == DBNull.Value)
                         dt.Rows[i][ColumnName] = i + 1;
-                pmt.Save(dt, Trans);
-                pmt = null;
+                dataObject.Save(dt, Trans);
+                dataObject = null;
 
             }
 
@@ -1082,7 +1082,7 @@ namespace Drarivan.C
                     string newFile = Path + "\\" + File;
                     // The current database name is kept so it can be put back if the user declines
                     // the new file.
-                    var obj = Global.newDB.DBSetting.currentDBConnection.DatabaseName;
+                    string oldDatabaseName = Global.newDB.DBSetting.currentDBConnection.DatabaseName;
                     if (IsCurrentDB)
                     {
                         // For IsCurrentDB, the settings are reloaded from disk and the copy is
@@ -1111,7 +1111,7 @@ namespace Drarivan.C
                     else if (IsCurrentDB)
                     {
                         DB.CurrentDBConnection cdbc = Global.newDB.DBSetting.currentDBConnection;
-                        cdbc.DatabaseName = obj.ToString();
+                        cdbc.DatabaseName = oldDatabaseName;
                         Global.newDB.DBSetting.Save();
                     }
                     return true;

@@ -38,7 +38,7 @@ namespace Drarivan.C
             /// </summary>
             protected void CopyTableData(Template t, string TableName, bool IsNewDataOnly = false)
             {
-                DataTable dt1 = t.GetTable(TableName, Template.eTableType.Data);
+                DataTable dtData = t.GetTable(TableName, Template.eTableType.Data);
                 DataObject.Base b = (DataObject.Base)GetDataObject(TableName);
                 string pk = "";
                 DataView dv = null;
@@ -52,7 +52,7 @@ namespace Drarivan.C
                         dv = new DataView(b.Load());
                     }
                 }
-                foreach (DataRow dr in dt1.Rows)
+                foreach (DataRow dr in dtData.Rows)
                 {
 
                     if (IsNewDataOnly)

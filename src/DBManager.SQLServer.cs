@@ -403,11 +403,11 @@ namespace Drarivan.C
                                     DataRow dr = dt.NewRow();
                                     dr["DatabaseName"] = d.Name;
 
-                                    foreach (FileGroup file in d.FileGroups)
+                                    foreach (FileGroup fg in d.FileGroups)
                                     {
                                         // Each data file overwrites FilePath, so the folder of the
                                         // last file listed is the one kept.
-                                        foreach (DataFile f in file.Files)
+                                        foreach (DataFile f in fg.Files)
                                             dr["FilePath"] = f.FileName.Substring(0, f.FileName.LastIndexOf("\\"));
                                     }
                                     dt.Rows.Add(dr);
@@ -422,9 +422,9 @@ namespace Drarivan.C
                                     DataRow dr = dt.NewRow();
                                     dr["DatabaseName"] = d.Name;
 
-                                    foreach (FileGroup file in d.FileGroups)
+                                    foreach (FileGroup fg in d.FileGroups)
                                     {
-                                        foreach (DataFile f in file.Files)
+                                        foreach (DataFile f in fg.Files)
                                             dr["FilePath"] = f.FileName.Substring(0, f.FileName.LastIndexOf("\\"));
                                     }
                                     dt.Rows.Add(dr);
@@ -491,11 +491,11 @@ namespace Drarivan.C
                     db.FileGroups.Add(fg);
                     // Path must end with a separator, because the name is appended directly.
                     string fileLocation = Path + DatabaseName;
-                    DataFile dtFile = new DataFile(fg, DatabaseName, fileLocation + ".mdf");                    
-                    dtFile.IsPrimaryFile = true;
-                    fg.Files.Add(dtFile);
-                    LogFile lFile = new LogFile(db, DatabaseName + "_log", fileLocation + ".ldf");
-                    db.LogFiles.Add(lFile);
+                    DataFile dataFile = new DataFile(fg, DatabaseName, fileLocation + ".mdf");                    
+                    dataFile.IsPrimaryFile = true;
+                    fg.Files.Add(dataFile);
+                    LogFile logFile = new LogFile(db, DatabaseName + "_log", fileLocation + ".ldf");
+                    db.LogFiles.Add(logFile);
                     if (db.State == SqlSmoState.Creating)
                     {
                         db.Create();                        
@@ -559,34 +559,34 @@ namespace Drarivan.C
                         db.Create();
                         created = true;
                     }
-                    Restore rest = new Restore();
-                    rest.Devices.AddDevice(bakFile, DeviceType.File);
-                    rest.ReplaceDatabase = true;
-                    rest.Database = NewDBName;
-                    rest.Action = RestoreActionType.Database;
+                    Restore restore = new Restore();
+                    restore.Devices.AddDevice(bakFile, DeviceType.File);
+                    restore.ReplaceDatabase = true;
+                    restore.Database = NewDBName;
+                    restore.Action = RestoreActionType.Database;
                     if (NewDBName != "")
                     {
                         RelocateFile rf = new RelocateFile();
                         // The first and second rows of the backup's file list are taken as the
                         // data file and log file.
-                        rf.LogicalFileName = rest.ReadFileList(s).Rows[0][0].ToString();
+                        rf.LogicalFileName = restore.ReadFileList(s).Rows[0][0].ToString();
                         rf.PhysicalFileName = db.FileGroups[0].Files[0].FileName;
-                        rest.RelocateFiles.Add(rf);
+                        restore.RelocateFiles.Add(rf);
                         rf = null;
 
                         RelocateFile lf = new RelocateFile();
-                        lf.LogicalFileName = rest.ReadFileList(s).Rows[1][0].ToString();
+                        lf.LogicalFileName = restore.ReadFileList(s).Rows[1][0].ToString();
                         lf.PhysicalFileName = db.LogFiles[0].FileName;
-                        rest.RelocateFiles.Add(lf);
+                        restore.RelocateFiles.Add(lf);
                         lf = null;
                     }
                     // A pause before the live connections on the target are killed, since the
                     // restore needs exclusive access.
                     System.Threading.Thread.Sleep(2000);
-                    if (s.Databases[rest.Database].State == SqlSmoState.Existing)
-                        s.KillAllProcesses(rest.Database);
+                    if (s.Databases[restore.Database].State == SqlSmoState.Existing)
+                        s.KillAllProcesses(restore.Database);
 
-                    rest.SqlRestore(s);
+                    restore.SqlRestore(s);
                 }
                 catch (Exception x)
                 {
@@ -940,7 +940,7 @@ namespace Drarivan.C
                 SMO.SyncTable(new DataTable(),dt,false);
                
 
-                DataTable dt1 = t.GetTable(TableName, Template.eTableType.Data);
+                DataTable dtData = t.GetTable(TableName, Template.eTableType.Data);
                 DataObject.Base b = (DataObject.Base)GetDataObject(TableName);
                 string pk = "";
                 DataView dv = null;      
@@ -954,7 +954,7 @@ namespace Drarivan.C
                         dv = new DataView(b.Load());
                     }
                 }
-                foreach (DataRow dr in dt1.Rows)
+                foreach (DataRow dr in dtData.Rows)
                 {
 
                     if (IsNewDataOnly)

@@ -156,19 +156,19 @@ namespace Drarivan.C
                         // integer type.
                         t = DbType.Int64;
                         break;
-                    case var name1 when name1 == typeof(System.DateTime).Name:
+                    case var name when name == typeof(System.DateTime).Name:
                         t = DbType.Date;
                         break;
-                    case var name2 when name2 == typeof(Single).Name:
+                    case var name when name == typeof(Single).Name:
                         t = DbType.Single;
                         break;
-                    case var name3 when name3 == typeof(decimal).Name:
+                    case var name when name == typeof(decimal).Name:
                         t = DbType.Currency;
                         break;
-                    case var name4 when name4 == typeof(bool).Name:
+                    case var name when name == typeof(bool).Name:
                         t = DbType.Boolean;
                         break;
-                    case var name5 when name5 == typeof(byte[]).Name:
+                    case var name when name == typeof(byte[]).Name:
                         t = DbType.Binary;
                         break;
 
@@ -463,8 +463,8 @@ namespace Drarivan.C
                 string qry = "Alter Table " + TableName + " Add " + NewColumnName;
                 Template t = new Template();
                 DataTable dtTemplate = t.GetColumnSchema(TableName);
-                DataRow[] drs1 = dtTemplate.Select("Column_Name='" + NewColumnName + "'");
-                qry = qry + " " + GetEquivalentType(drs1[0]);
+                DataRow[] drsTemplate = dtTemplate.Select("Column_Name='" + NewColumnName + "'");
+                qry = qry + " " + GetEquivalentType(drsTemplate[0]);
                 ExecuteNonQuery(qry);
                 //---Update Data from Old Column
                 qry = "Update " + TableName + " Set " + NewColumnName + "=" + OldColumnName;
@@ -563,8 +563,8 @@ namespace Drarivan.C
                        "Update " + TableName + " set " + ColumnName + " = tmp" + ColumnName +  ";"+
                        "ALTER table " + TableName + " Drop Column tmp" + ColumnName + ";" +
                        "Commit;";
-               int colCount = ExecuteNonQuery(qry);
-               if (colCount == -1)
+               int ret = ExecuteNonQuery(qry);
+               if (ret == -1)
                    return false;
                return true;
             }
@@ -637,12 +637,12 @@ namespace Drarivan.C
 
             private void AddDefaultColumnValue(string TableName, string ColumnName, IDbTransaction Trans = null)
             {                
-                DataObject.Base pmt = (DataObject.Base)GetDataObject(TableName);
-                DataTable dt = pmt.Load(null, Trans);
+                DataObject.Base dataObject = (DataObject.Base)GetDataObject(TableName);
+                DataTable dt = dataObject.Load(null, Trans);
                 for (int i = 0; i < dt.Rows.Count; i++)                
                     dt.Rows[i][ColumnName] = i + 1;
-                pmt.Save(dt, Trans);
-                pmt = null;
+                dataObject.Save(dt, Trans);
+                dataObject = null;
 
             }
 
@@ -902,7 +902,7 @@ namespace Drarivan.C
                 {
                     string SqliteFile = System.Windows.Forms.Application.StartupPath + "//DB//New.dbl";
                     string newFile = Path + "\\" + File;
-                    var obj = Global.newDB.DBSetting.currentDBConnection.DatabaseName;
+                    string oldDatabaseName = Global.newDB.DBSetting.currentDBConnection.DatabaseName;
                     if (IsCurrentDB)
                     {
                         Global.newDB.DBSetting = new DB(Global.Config.dbSettingFile);
@@ -927,7 +927,7 @@ namespace Drarivan.C
                     else if (IsCurrentDB)
                     {
                         DB.CurrentDBConnection cdbc = Global.newDB.DBSetting.currentDBConnection;
-                        cdbc.DatabaseName = obj.ToString();
+                        cdbc.DatabaseName = oldDatabaseName;
                         Global.newDB.DBSetting.Save();
                     }
                     return true;

@@ -1231,15 +1231,15 @@ namespace Drarivan.C
                 dbFile = CurrentDB.CreateFilePath + "\\" + CurrentDB.DatabaseName;
                 if(Global.Config.DatabaseType == Global.Config.eDBType.SQLServer)
                 {                    
-                    DataObject.BackupList.Setting blS = new DataObject.BackupList.Setting();
-                    blS.Load();
+                    DataObject.BackupList.Setting backupSetting = new DataObject.BackupList.Setting();
+                    backupSetting.Load();
                     // A missing backup folder falls back to the DB folder under the application
                     // directory. The setting itself is not saved.
-                    if (!Directory.Exists(blS.BackUpPath))
+                    if (!Directory.Exists(backupSetting.BackUpPath))
                     {
-                        blS.BackUpPath = Application.StartupPath + "\\DB";
+                        backupSetting.BackUpPath = Application.StartupPath + "\\DB";
                     }
-                    dbFile = blS.BackUpPath + "\\" + CurrentDB.DatabaseName+ ".bak";
+                    dbFile = backupSetting.BackUpPath + "\\" + CurrentDB.DatabaseName+ ".bak";
                 }
             }
             
@@ -1283,23 +1283,23 @@ namespace Drarivan.C
                     //--backup                    
                     BackupDB(backupPath + backupFileName,true);                    
                     //Backup list To database Backup 
-                    DataObject.BackupList.BackupList _l = new DataObject.BackupList.BackupList();
-                    _l.CurrentDataRow = _l.CurrentDataTable.NewRow();
+                    DataObject.BackupList.BackupList backupList = new DataObject.BackupList.BackupList();
+                    backupList.CurrentDataRow = backupList.CurrentDataTable.NewRow();
                     // Only the bare file name is stored, with the folder stored separately in
                     // FilePath.
-                    _l.FileName = newFileName.Replace(backupPath,"");
-                    _l.FilePath = Setting.BackUpPath;
-                    _l.BackupTime = DateTime.Now;
+                    backupList.FileName = newFileName.Replace(backupPath,"");
+                    backupList.FilePath = Setting.BackUpPath;
+                    backupList.BackupTime = DateTime.Now;
                     // The server name is recorded for SQL Server only, so TimeToBackup can filter
                     // entries per server.
                     if (Global.Config.DatabaseType == Global.Config.eDBType.SQLServer)
-                        _l.ServerName = CurrentDB.ServerName;
+                        backupList.ServerName = CurrentDB.ServerName;
                     else
-                        _l.ServerName = "";
-                    _l.CurrentDataTable.Rows.Add(_l.CurrentDataRow);
-                    if(! _l.Save())
+                        backupList.ServerName = "";
+                    backupList.CurrentDataTable.Rows.Add(backupList.CurrentDataRow);
+                    if(! backupList.Save())
                         throw (new Exception("ไม่สามารถบันทึกไฟล์ลงในตำแหน่ง " + Setting.BackUpPath));                                             
-                    _l = null;
+                    backupList = null;
                 }
                 catch (Exception ex)
                 {
@@ -1347,25 +1347,25 @@ namespace Drarivan.C
         private bool TimeToBackup(DataObject.BackupList.Setting Setting)
         {
             string qry = "Select * from BackupList Where BackupTime > @backupTime";
-            DateTime ToDay = DateTime.Now;
+            DateTime cutoff = DateTime.Now;
             if (Setting.Daily)
             {
                 // The cutoff is now minus the interval. For example, a daily backup at 09:00
                 // blocks the next until 09:00 the following day.
-                ToDay = ToDay.AddDays(-1);
+                cutoff = cutoff.AddDays(-1);
             }
             else if (Setting.Weekly)
             {
-                ToDay = ToDay.AddDays(-7);
+                cutoff = cutoff.AddDays(-7);
             }
             else
             {
-                ToDay = ToDay.AddMonths(-1);
+                cutoff = cutoff.AddMonths(-1);
             }
             DbCommand cmd =this.GetCommand(Global.Config.eDBType.Backup);
             cmd.Connection = GetConnection(Global.Config.eDBType.Backup);
             cmd.CommandText =qry;
-            AddParameter(cmd,"backupTime",ToDay,Global.Config.eDBType.Backup);
+            AddParameter(cmd,"backupTime",cutoff,Global.Config.eDBType.Backup);
             // SQL Server entries are filtered by server, so each server keeps its own backup
             // schedule.
             if (Global.Config.DatabaseType == Global.Config.eDBType.SQLServer)
