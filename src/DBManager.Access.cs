@@ -836,12 +836,12 @@ namespace Drarivan.C
                 if (dr["CHARACTER_MAXIMUM_LENGTH"] != System.DBNull.Value)
                     length = (Int64)dr["CHARACTER_MAXIMUM_LENGTH"];
 
-                switch (nType)
+                switch ((OleDbType)nType)
                 {
-                    case 2:
+                    case OleDbType.SmallInt:
                         ret = "int";
                         break;
-                    case 3:                        
+                    case OleDbType.Integer:
                         int flags = 0;
                         if (dr["Column_Flags"] != DBNull.Value)
                             flags = Convert.ToInt32(dr["Column_Flags"]);
@@ -865,30 +865,30 @@ namespace Drarivan.C
                                 break;
                         }
                         break;
-                    case 4:
+                    case OleDbType.Single:
                         ret = "Single";
                         break;
-                    case 5:
+                    case OleDbType.Double:
                         ret = "Double";
                         break;
-                    case 6:
+                    case OleDbType.Currency:
                         ret = "Currency";
                         break;
-                    case 7:
+                    case OleDbType.Date:
                         ret = "Date";
                         break;
-                    case 11:
+                    case OleDbType.Boolean:
                         ret = "YESNO";
                         break;
-                    case 17:
+                    case OleDbType.UnsignedTinyInt:
                         ret = "Byte";
                         break;
-                    case 72:
+                    case OleDbType.Guid:
                         ret = "Memo";
                         break;
-                    // For DATA_TYPE 128, the length chooses between LONGBINARY, Memo and Text(n).
+                    // For Binary, the length chooses between LONGBINARY, Memo and Text(n).
                     // For example, length 50 gives "Text(50)".
-                    case 128:
+                    case OleDbType.Binary:
                         switch (length)
                         {
                             case -2:
@@ -905,11 +905,11 @@ namespace Drarivan.C
                                 break;
                         }
                         break;
-                    // Jet reports a Memo as 130 with length 0.
-                    case 130:
+                    // Jet reports a Memo as WChar with length 0.
+                    case OleDbType.WChar:
                         ret = length == 0 ? "Memo" : "Text(" + length.ToString() + ")";
                         break;
-                    case 131:
+                    case OleDbType.Numeric:
                         ret = "Currency";
                         break;
                     default:

@@ -4,6 +4,7 @@ using System.Text;
 using System.Linq;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Data.OleDb;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.IO;
@@ -1066,10 +1067,10 @@ namespace Drarivan.C
                         Convert.ToInt32(dr["CHARACTER_MAXIMUM_LENGTH"]),
                         (int)dr["NUMERIC_PRECISION"],
                         (short)dr["NUMERIC_SCALE"]));
-                    // A template AUTOINCREMENT column (DATA_TYPE 3 with flags 90) becomes an
+                    // A template AUTOINCREMENT column (Integer with flags 90) becomes an
                     // identity only when the template really auto-increments it and
                     // IsSetAutoNumber allows it.
-                    if ((int)dr["DATA_TYPE"] == 3 && Convert.ToInt32(dr["COLUMN_FLAGS"]) == 90)
+                    if ((int)dr["DATA_TYPE"] == (int)OleDbType.Integer && Convert.ToInt32(dr["COLUMN_FLAGS"]) == 90)
                         if (IsAutoNumber(c.Name, dr.Table.TableName))
                             if (IsSetAutoNumber)                            
                                  c.Identity = true;
@@ -1140,7 +1141,7 @@ namespace Drarivan.C
                     Column SyncColn = tb.Columns[(string)dr["COLUMN_NAME"]];
                     if (SyncColn.DataType.Name != dtType.Name)
                         SyncColn.DataType = dtType;
-                    if ((int)dr["DATA_TYPE"] == 3 && Convert.ToInt32(dr["COLUMN_FLAGS"]) == 90)
+                    if ((int)dr["DATA_TYPE"] == (int)OleDbType.Integer && Convert.ToInt32(dr["COLUMN_FLAGS"]) == 90)
                         if (IsAutoNumber(SyncColn.Name, dr.Table.TableName))
                         {
                             SyncColn.Identity = true;
@@ -1156,22 +1157,22 @@ namespace Drarivan.C
                 /// </summary>
                 private DataType CColumnDataType(int OLEDatatype, int ColumnSize, int NumericPrecision, int NumericScale)
                 {
-                    switch (OLEDatatype)
+                    switch ((OleDbType)OLEDatatype)
                     {
-                        case 2:
-                        case 3:
+                        case OleDbType.SmallInt:
+                        case OleDbType.Integer:
                             return DataType.Int;
-                        case 4:
+                        case OleDbType.Single:
                             return DataType.Real;
-                        case 5:
+                        case OleDbType.Double:
                             return DataType.Float;
-                        case 6:
+                        case OleDbType.Currency:
                             return DataType.Money;
-                        case 7:
+                        case OleDbType.Date:
                             return DataType.DateTime;
-                        case 11:
+                        case OleDbType.Boolean:
                             return DataType.Bit;
-                        case 128:
+                        case OleDbType.Binary:
                             switch (ColumnSize)
                             {
                                 case 0:
@@ -1183,12 +1184,12 @@ namespace Drarivan.C
                                     return DataType.VarBinary(ColumnSize);
                                     
                                 }
-                        case 130:
+                        case OleDbType.WChar:
                             if(ColumnSize > 0)
                                 return DataType.NVarChar(ColumnSize);
                             else
                                 return DataType.NVarCharMax ;
-                        case 131:
+                        case OleDbType.Numeric:
                             return DataType.Decimal(NumericScale, NumericPrecision);                        
                         default:
                             return DataType.NVarChar(ColumnSize);

@@ -10,10 +10,15 @@ namespace System.Data.OleDb
         SmallInt = 2,
         Integer = 3,
         Single = 4,
+        Double = 5,
         Currency = 6,
         Date = 7,
         Boolean = 11,
+        UnsignedTinyInt = 17,
+        Guid = 72,
         Binary = 128,
+        WChar = 130,
+        Numeric = 131,
         VarWChar = 202
     }
 
